@@ -1,21 +1,21 @@
 using System.ComponentModel;
-using App;
+using DelegateBinding;
 
 namespace VisionlineImportPlugin
 {
-    [TypeConverter(typeof(EnumLabelConverter))]
+    [TypeConverter(typeof(LabelTypeConverter))]
     public enum GuestDeleteOptions
     {
         /// <summary>
         /// Values are implicitly 0, 1, 2, so reordering members changes their numbers.
         /// </summary>
-        [ChoiceLabel("Always Delete")]
+        [CommandDescription("Always Delete")]
         AlwaysDelete,
 
-        [ChoiceLabel("Never Delete")]
+        [CommandDescription("Never Delete")]
         NeverDelete,
 
-        [ChoiceLabel("Only Delete At Start-up")]
+        [CommandDescription("Only Delete At Start-up")]
         OnlyAtStartup,
     }
 }

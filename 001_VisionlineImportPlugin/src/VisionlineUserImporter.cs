@@ -1,34 +1,33 @@
-using App;
-using IXLAVO.Integration.Util;
-using IXLAVO.Integriti.DbObjects;
-using IXLAVO.Integriti.DbObjects.CustomFieldDescriptors;
-using IXLAVO.Integriti.Integration.Interface;
-using IXLAVO.Integriti.Integration.Interface.InterfaceTypes;
-using IXLAVO.Util;
+using IR.Integration.Util;
+using IR.Integriti.DbObjects;
+using IR.Integriti.DbObjects.CustomFieldDescriptors;
+using IR.Integriti.Integration.Interface;
+using IR.Integriti.Integration.Interface.InterfaceTypes;
+using IR.Util;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using VisionlineCommon;
-using VisionlineImportPlugin.PluginDescription.VisionlinePersistedConnection;
+using static VisionlineImportPlugin.PluginDescription.VisionlinePersistedConnection;
 
 namespace VisionlineImportPlugin
 {
 	public static class VisionlineUserImporter
 	{
 		private static IHostInterface _hostInterface {
-			get { return VisionlinePluginRunner.HostInterface; }
+			get { return PluginDescription.VisionlineImportPluginDescription.HostInterface; }
 		}
 
 		private static string _pluginDescriptionName {
-			get { return VisionlinePluginRunner.PluginDescriptionName; }
+			get { return PluginDescription.VisionlineImportPluginDescription.IntegrationName; }
 		}
 
 		public static void InitialImportUsers(VisionlineConnectionDetails details)
 		{
-			var log = details.Log;
-			var integritiUsers = details.Integriti;
-			var userCounts = details.UserCounts;
+			var log = details.IntegritiApi;
+			var integritiUsers = details.Device;
+			var userCounts = details.ServerData;
 
 			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Creating cache of Integriti Users");
 
@@ -55,12 +54,12 @@ namespace VisionlineImportPlugin
 				}
 				catch (Exception ex)
 				{
-					log.LogError("Failed to Edit '" + user.Name + "'", ex);
+					log.WriteLogMessage("Failed to Edit '" + user.Name + "'", ex);
 				}
 			}
 
 			if (editsMade > 0)
-				log.LogState(Util.EvalState.Info, string.Format("{0} User/Guests Imported from Visionline to Integriti '{1}'", editsMade, details.Host.Name), details.Host, null, Transitions.UsersImported, Levels.Information, DateTimeOffset.Now);
+				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Imported from Visionline to Integriti '{1}'", editsMade, details.Device.Name), details.Device, null, Transitions.UsersImported, Levels.Information, DateTimeOffset.Now);
 		}
 
 
@@ -68,33 +67,33 @@ namespace VisionlineImportPlugin
         {
 			// The door cache is reused for 30 minutes only when it holds doors. An empty cache
 			// always reloads.
-			if (details.Door.Count != 0)
+			if (details.Doors.Count != 0)
             {
 				//let's assume that cache is valid if we have them, for 30 minutes
-				if (details.TimeDoorCacheLoaded.AddMinutes(30) > DateTimeOffset.Now) return;
+				if (details.LastUpdatedDoors.AddMinutes(30) > DateTimeOffset.Now) return;
             }
 
 			// The load time is stamped before the reload starts.
-			details.TimeDoorCacheLoaded = DateTimeOffset.Now;
+			details.LastUpdatedDoors = DateTimeOffset.Now;
 
-			details.Door.Clear();
-			details.DoorsByControllerId.Clear();
+			details.Doors.Clear();
+			details.GuestDoorToCommonDoors.Clear();
 
-			foreach (var doorObj in details.Visionline.GetDoorList(""))
+			foreach (var doorObj in VisionlineRequestManager.GetDoors(details.WebService, ""))
 			{
-				var door = details.Visionline.GetDoor(doorObj.DoorId);
+				var door = VisionlineRequestManager.GetDoor(details.WebService, doorObj.id);
 
-				details.Door.Add(door);
+				details.Doors.Add(door);
 				
-				if (door.FromControllerId != 0 || door.ToControllerId != 0)
+				if (door.roomIntervalStart != 0 || door.roomIntervalStop != 0)
 				{
-					//note there could be a door that provided LLI on multiple controllers
-					for (int llI = door.FromControllerId; llI <= door.ToControllerId; llI++)
+					//note there could be a common door that serves a range of guest rooms
+					for (int llI = door.roomIntervalStart; llI <= door.roomIntervalStop; llI++)
 					{
-						if (!details.DoorsByControllerId.ContainsKey(llI))
-							details.DoorsByControllerId[llI] = new List<VisionlineDoor>();
+						if (!details.GuestDoorToCommonDoors.ContainsKey(llI))
+							details.GuestDoorToCommonDoors[llI] = new List<VisionlineDoor>();
 
-						details.DoorsByControllerId[llI].Add(door);
+						details.GuestDoorToCommonDoors[llI].Add(door);
 					}
 				}
 			}
@@ -102,11 +101,11 @@ namespace VisionlineImportPlugin
 
 		private static List<User> AddUsersToIntegriti(VisionlineConnectionDetails details, Dictionary<string, User> integritiUsersByVisId)
 		{
-			var log = details.Log;
-			var integritiUsers = details.Integriti;
-			var userCounts = details.UserCounts;
+			var log = details.IntegritiApi;
+			var integritiUsers = details.Device;
+			var userCounts = details.ServerData;
 
-			log.LogState(Util.EvalState.Verbose, "Obtaining Visionline Card List for creating Integriti Users '" + details.Host.Name + "'");
+			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for creating Integriti Users '" + details.Device.Name + "'");
 			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Loading Cards and Users");
 
 			List<VisionlineCard> visionlineCards = new List<VisionlineCard>();
@@ -117,10 +116,10 @@ namespace VisionlineImportPlugin
 				{
 					// Guests are skipped here. Their cards are found by the door scan in
 					// UpdateUsersAndGuests.
-					if (DatabaseManager.IsGuest(entry.Value))
+					if (Util.IsIntegUserGuest(entry.Value))
 						continue;
 
-					var cards = details.Visionline.GetUserCards(entry.Key);
+					var cards = VisionlineRequestManager.GetValidCardsForUser(details.WebService, entry.Key);
 
 					// A non-guest with no cards loses its group, permissions and cards. It is
 					// saved at once and left out of the returned list.
@@ -137,7 +136,7 @@ namespace VisionlineImportPlugin
 				}
 				catch (Exception ex)
 				{
-					log.LogError(string.Format("Failed to load Visionline cards for user '{0}' ({1})", entry.Value, entry.Key), ex);
+					log.WriteLogMessage(string.Format("Failed to load Visionline cards for user '{0}' ({1})", entry.Value, entry.Key), ex);
 				}
 			}
 
@@ -155,14 +154,14 @@ namespace VisionlineImportPlugin
 			//Calling GetCards(); is easiest going way, but this will return Unknown Guests.  
 			//However, if we get from every door we'll find all guest cards in use
 
-			var enabledDoors = details.Door.Where(door => door.Enabled);
+			var enabledDoors = details.Doors.Where(door => door.online);
 			// Cards are listed per enabled door, so a card that opens several doors appears
 			// several times. UpdateUsersFromCards merges these by owner.
 			foreach (var door in enabledDoors)
 			{
 				try
 				{
-					var cards = details.Visionline.GetCards(door.DoorId);
+					var cards = VisionlineRequestManager.GetValidCardsForDoor(details.WebService, door.id);
 
 					if (cards != null)
 					{
@@ -184,14 +183,14 @@ namespace VisionlineImportPlugin
 		/// </summary>
 		private static bool WasUserUpdated(VisionlineConnectionDetails details, List<User> updatedUsers, User user)
 		{
-			string visionlineId = DatabaseManager.GetVisionlineId(user);
+			string visionlineId = Util.GetVisionlineId(user);
 
-			if (details.UserCounts.GuestDeleteOption != GuestDeleteOptions.NeverDelete)
+			if (details.ServerData.GuestDeleteOption != GuestDeleteOptions.NeverDelete)
 			{
 				if (!string.IsNullOrWhiteSpace(visionlineId))
 				{
 					if (!updatedUsers.Any(updated => updated.Id == user.Id))
-						return !DatabaseManager.IsGuest(user);
+						return !Util.IsIntegUserGuest(user);
 				}
 			}
 
@@ -212,12 +211,12 @@ namespace VisionlineImportPlugin
 				{
 					if (CardIsNotValid(cardObj))
 					{
-						details.Log.LogState(Util.EvalState.Debug, $"Skipping Card '{cardObj.CardId}' Owner '{ (cardObj.Cards == null ? "" : string.Join(", ", cardObj.Cards))}' Active From: '{cardObj.ActiveFrom}' Active To: '{cardObj.ActiveTo}' Blocked: '{cardObj.Blocked}'");
+						details.IntegritiApi.WriteLogMessage(LogLevel.Debug, $"Skipping Card '{cardObj.id}' Owner '{ (cardObj.serialNumbers == null ? "" : string.Join(", ", cardObj.serialNumbers))}' Active From: '{cardObj.startTime}' Active To: '{cardObj.expireTime}' Blocked: '{cardObj.cancelled}'");
 						continue;
 					}
 
 
-					string ownerHash = DatabaseManager.GetUserCacheId(cardObj.CardOwnerDatabaseKey, cardObj.CardId);
+					string ownerHash = DatabaseManager.GetUserCacheId(cardObj.cardHolder, cardObj.id);
 
 					User intUser;
 					// A user already built earlier in this run is reused, so every card of one
@@ -228,28 +227,28 @@ namespace VisionlineImportPlugin
 						{
 							intUser = new User();
 							intUser.PersonExtended.SetValue(DatabaseManager.VISIONLINE_ID_CUSTOM_FIELD_NAME, ownerHash, FieldType.Text);
-							intUser.PersonExtended.SetValue(DatabaseManager.VISIONLINE_ISGUEST_CUSTOM_FIELD_NAME, cardObj.IsGuest, FieldType.Text);
+							intUser.PersonExtended.SetValue(DatabaseManager.VISIONLINE_ISGUEST_CUSTOM_FIELD_NAME, Util.IsGuestCard(cardObj), FieldType.Text);
 						}
 					}
 
 					// Each card overwrites the dates, so the owner ends up with the dates of the
 					// last card processed.
-					intUser.DateStart = new DateTimeOffset?(DateConversion.GetApplicationDate(cardObj.ActiveFrom));
-					intUser.DateEnd = new DateTimeOffset?(DateConversion.GetApplicationDate(cardObj.ActiveTo));
+					intUser.DateStart = new DateTimeOffset?(Util.ConvertStringToDateTime(cardObj.startTime));
+					intUser.DateEnd = new DateTimeOffset?(Util.ConvertStringToDateTime(cardObj.expireTime));
 					intUser.Site = details.DatabaseManager.VisionlineSite;
 
 					VisionlineUser visUser;
 					// Owners and user groups are fetched once per run and then read from these
 					// dictionaries.
-					if (!visUsers.TryGetValue(cardObj.CardOwnerDatabaseKey, out visUser))
+					if (!visUsers.TryGetValue(cardObj.cardHolder, out visUser))
 					{
-						visUsers[cardObj.CardOwnerDatabaseKey] = visUser = details.Visionline.GetUser(cardObj.CardOwnerDatabaseKey);
+						visUsers[cardObj.cardHolder] = visUser = VisionlineRequestManager.GetUser(details.WebService, cardObj.cardHolder);
 					}
 
 					VisionlineUserGroup visUserGroup;
-					if (!visUserGroups.TryGetValue(visUser.UserGroupId, out visUserGroup))
+					if (!visUserGroups.TryGetValue(visUser.userGroup, out visUserGroup))
 					{
-						visUserGroups[visUser.UserGroupId] = visUserGroup = details.Visionline.GetUserGroup(visUser.UserGroupId);
+						visUserGroups[visUser.userGroup] = visUserGroup = VisionlineRequestManager.GetUserGroup(details.WebService, visUser.userGroup);
 					}
 
 					//Edit the Integriti user
@@ -266,7 +265,7 @@ namespace VisionlineImportPlugin
 				}
 				catch (Exception ex)
 				{
-					details.Log.LogError("Failed to update user" + cardObj?.CardId, ex);
+					details.IntegritiApi.WriteLogMessage("Failed to update user" + cardObj?.id, ex);
 				}
 			}
 
@@ -281,25 +280,25 @@ namespace VisionlineImportPlugin
 		private static bool CardIsNotValid(VisionlineCard card)
 		{
 			return
-				string.IsNullOrWhiteSpace(card.CardOwnerDatabaseKey) ||
-				((card.Cards == null || !card.Cards.Any() || card.Blocked || DateTime.Now > DateConversion.GetApplicationDate(card.ActiveTo)) && card.IsGuest);
+				string.IsNullOrWhiteSpace(card.cardHolder) ||
+				((card.serialNumbers == null || !card.serialNumbers.Any() || card.cancelled || DateTime.Now > Util.ConvertStringToDateTime(card.expireTime)) && Util.IsGuestCard(card));
 		}
 
 		public static void UpdateIntegritiUserDetails(VisionlineConnectionDetails details, User integUser, VisionlineUser visUser, VisionlineCard visCard)
 		{
-			integUser.PermissionGroup = details.DatabaseManager.GetEntityWithVisionlineId<PermissionGroup>(visUser.UserGroupId);
+			integUser.PermissionGroup = details.DatabaseManager.GetEntityWithVisionlineId<PermissionGroup>(visUser.userGroup);
 
-			if (!String.IsNullOrEmpty(visCard.CardOwnerDatabaseKey))
+			if (!String.IsNullOrEmpty(visCard.cardHolder))
 			{
-				integUser.FirstName = visUser.FirstName;
-				integUser.SecondName = visUser.LastName;
+				integUser.FirstName = visUser.givenName;
+				integUser.SecondName = visUser.surname;
 			}
             else
             {
-				integUser.Description = visCard.CardOwnerDatabaseKey + " - " + visCard.CardId;
+				integUser.Description = visCard.cardHolder + " - " + visCard.id;
 			}
 
-			integUser.Name = visUser.Name;
+			integUser.Name = visUser.id;
 
 		}
 
@@ -317,9 +316,9 @@ namespace VisionlineImportPlugin
 
 			var cards = new List<Card>();
 
-			foreach (var cardId in visCard.Cards)
+			foreach (var cardId in visCard.serialNumbers)
 			{
-				var cardBytes = StreamConversion.Convert(cardId, details.UserCounts.CardDataFormat);
+				var cardBytes = StreamConversion.Convert(cardId, details.ServerData.CardDataFormat);
 
 				cards.Add(new Card()
 				{
@@ -350,7 +349,7 @@ namespace VisionlineImportPlugin
 
 			//we should only clear user cards is we successfully updated from Visionline extraction
 			//otherwise we assume a bug occured we don't deal with
-			if (clearUserCards && !newIntegUsers.ContainsKey(DatabaseManager.GetUserCacheId(visCard.CardOwnerDatabaseKey, visCard.CardId)))
+			if (clearUserCards && !newIntegUsers.ContainsKey(DatabaseManager.GetUserCacheId(visCard.cardHolder, visCard.id)))
 			{
 				// Cards and permissions are kept only if this Visionline card still carries them.
 				integUser.Cards.RemoveAll(existing => !cards.Any(card => card.CardData.SequenceEqual(existing.CardData)));
@@ -364,28 +363,28 @@ namespace VisionlineImportPlugin
 
 			// With no operations the list is empty. On a clearing pass this removes all of the
 			// user's permissions.
-			if (visCard.Operations == null) return permissions;
+			if (visCard.doorOperations == null) return permissions;
 
-			foreach (var operation in visCard.Operations)
+			foreach (var operation in visCard.doorOperations)
 			{
-				foreach (var doorIds in operation.Doors)
+				foreach (var doorIds in operation.doors)
 				{
 					var permission = GetUserPermission(details.DatabaseManager, doorIds);
 					if (permission != null)
 						permissions.Add(permission);
 
 					int doorId;
-					// A numeric id with SearchId set is also treated as a controller id and
-					// expanded to every door on that controller. It is first tried as a plain door
+					// A numeric id in a guest operation is also treated as a guest room and
+					// expanded to every common door serving that room. It is first tried as a plain door
 					// or group id too.
-					if (operation.SearchId && int.TryParse(doorIds, out doorId))
+					if (operation.IsGuestOperation && int.TryParse(doorIds, out doorId))
 					{
 						List<VisionlineDoor> doorsFromLli;
-						if(details.DoorsByControllerId.TryGetValue(doorId, out doorsFromLli))
+						if(details.GuestDoorToCommonDoors.TryGetValue(doorId, out doorsFromLli))
 						{
 							foreach(var doorFromLli in doorsFromLli)
 							{
-								var permission2 = GetUserPermission(details.DatabaseManager, doorFromLli.DoorId);
+								var permission2 = GetUserPermission(details.DatabaseManager, doorFromLli.id);
 
 								if (permission2 != null)
 									permissions.Add(permission2);
@@ -395,7 +394,7 @@ namespace VisionlineImportPlugin
 					}
 				}
 
-				foreach (var group in operation.Groups)
+				foreach (var group in operation.doorGroups)
 				{
 					var permission = GetUserPermission(details.DatabaseManager, group);
 
@@ -421,10 +420,10 @@ namespace VisionlineImportPlugin
 
 		private static List<User> UpdateUsersAndGuests(VisionlineConnectionDetails details, Dictionary<string, User> integritiUsersByVisId)
 		{
-			var log = details.Log;
-			var integritiUsers = details.Integriti;
+			var log = details.IntegritiApi;
+			var integritiUsers = details.Device;
 
-			log.LogState(Util.EvalState.Verbose, "Obtaining Visionline Card List for updating User/Guest Details for '" + details.Host.Name + "'");
+			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for updating User/Guest Details for '" + details.Device.Name + "'");
 			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Loading Cards from Visionline Sql DB");
 
 			var cards = new List<VisionlineCard>();
@@ -433,13 +432,13 @@ namespace VisionlineImportPlugin
 			// details.
 			foreach (var doorCard in GetAllCards(details))
 			{
-				var card = details.Visionline.GetCard(doorCard.CardId);
+				var card = VisionlineRequestManager.GetCard(details.WebService, doorCard.id);
 
 				if (card != null)
 					cards.Add(card);
 			}
 
-			log.LogState(Util.EvalState.Verbose, string.Format("Updating User/Guest Details for {0} cards '{1}'", cards.Count, details.Host.Name));
+			log.WriteLogMessage(LogLevel.Debug, string.Format("Updating User/Guest Details for {0} cards '{1}'", cards.Count, details.Device.Name));
 			
 			// Deletions below are made straight away, before the returned edits are saved by the
 			// caller.
@@ -453,11 +452,11 @@ namespace VisionlineImportPlugin
 
 				details.DatabaseManager.DeleteEntity(user);
 				deletions += 1;
-				log.LogState(Util.EvalState.Verbose, "User " + user.Name + " (" + user.Description + ") removed because no card was found in visionline");
+				log.WriteLogMessage(LogLevel.Debug, "User " + user.Name + " (" + user.Description + ") removed because no card was found in visionline");
 			}
 
 			if (deletions > 0)
-				log.LogState(Util.EvalState.Info, string.Format("{0} User/Guests Removed from Integriti", deletions), details.Host, null, Transitions.UsersRemoved, Levels.Information, DateTimeOffset.Now);
+				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Removed from Integriti", deletions), details.Device, null, Transitions.UsersRemoved, Levels.Information, DateTimeOffset.Now);
 
 			return usersToEdit;
 		}

@@ -27,6 +27,11 @@ namespace VisionlineCommon
             Timeout = 30;
         }
 
+        public static VisionlineDoorCommandData GetDefault()
+        {
+            return new VisionlineDoorCommandData();
+        }
+
         [CommandCategory("Command Details")]
         [CommandDisplayName("Door Id")]
         [CommandDescription("The ID of the door to invoke the command on")]
@@ -46,6 +51,11 @@ namespace VisionlineCommon
         /// </summary>
         public VisionlineEmergencyOpenCommandData() { }
 
+        public static new VisionlineEmergencyOpenCommandData GetDefault()
+        {
+            return new VisionlineEmergencyOpenCommandData();
+        }
+
         [CommandCategory("Command Details")]
         [CommandDescription("Select whether to enable or disable Emergency Open mode for the selected door")]
         [CommandDisplayName("Enable")]
@@ -56,6 +66,11 @@ namespace VisionlineCommon
     public class VisionlineStandOpenCommandData : VisionlineDoorCommandData
     {
         public VisionlineStandOpenCommandData() { }
+
+        public static new VisionlineStandOpenCommandData GetDefault()
+        {
+            return new VisionlineStandOpenCommandData();
+        }
         
         [CommandDescription("The date and time for the selected door to stand open until")]
         [CommandDisplayName("Open Time")]
@@ -68,6 +83,11 @@ namespace VisionlineCommon
     {
         public VisionlineUserCommandData()
         {
+        }
+
+        public static VisionlineUserCommandData GetDefault()
+        {
+            return new VisionlineUserCommandData();
         }
         
         [CommandCategory("Command Details")]

@@ -1,5 +1,4 @@
 using IR.Integriti.DbObjects;
-using IR.Integriti.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,7 +62,7 @@ namespace VisionlineCommon
         /// </summary>
         public static bool IsGuestCard(VisionlineCard card)
         {
-            return card.DoorOperationList.Any(operation => operation.IsGuest) || card.IsGuest;
+            return card.doorOperations.Any(operation => operation.IsGuestOperation);
         }
 
         public static bool IsDuplicableId(String visId)

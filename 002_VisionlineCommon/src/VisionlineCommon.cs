@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using IR.Integriti.DbObjects;
 using IR.Util;
-using IR.Util.Options;
 
 namespace VisionlineCommon
 {

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Web;
-using Integriti;
-using Connect;
-using static Connect.JsonLinqUtil;
 using System.Security.Policy;
 
 namespace VisionlineCommon
@@ -86,7 +83,7 @@ namespace VisionlineCommon
             {
                 // Alarm type ids are joined into one value, for example ids 3 and 7 become "3" +
                 // delimiter + "7".
-                queryString.Add(Constants.typeFilter, string.Join(Constants.arrayParamDelimiter, alarmTypes.Select(x => x.Id)));
+                queryString.Add(Constants.typeFilter, string.Join(Constants.arrayParamDelimiter, alarmTypes.Select(x => x.id)));
             }
             
             return GetRequestResponseObject<List<VisionlineAlarm>>(webService,
@@ -217,7 +214,7 @@ namespace VisionlineCommon
             // The card id is formatted with ToString before encoding, so a null Id throws here
             // before any request is sent. The response body is ignored.
             var _ = webService.DoGetRequest(RequestMethod.POST,
-                "system/card/" + HttpUtility.UrlEncode(card.Id.ToString()),
+                "system/card/" + HttpUtility.UrlEncode(card.id.ToString()),
                 new NameValueCollection(), // no parameters
                 JsonConvert.SerializeObject(card, jsonSettings),
                 defaultTimeout);
@@ -233,7 +230,7 @@ namespace VisionlineCommon
             // non-null list; the contents of the list are not checked.
             return GetRequestResponseObject<List<VisionlineUser>>(webService,
                 RequestMethod.PUT,
-                "system/member/" + HttpUtility.UrlEncode(user.Id),
+                "system/member/" + HttpUtility.UrlEncode(user.id),
                 new NameValueCollection(), // no parameters
                 JsonConvert.SerializeObject(user, jsonSettings),
                 defaultTimeout) != null;
@@ -249,7 +246,7 @@ namespace VisionlineCommon
             // whitespace response reports false.
             return GetRequestResponseObject<List<VisionlineUser>>(webService,
                 RequestMethod.POST,
-                "system/member/" + HttpUtility.UrlEncode(user.Id),
+                "system/member/" + HttpUtility.UrlEncode(user.id),
                 new NameValueCollection(), // no parameters
                 JsonConvert.SerializeObject(user, jsonSettings),
                 defaultTimeout) != null;
@@ -283,7 +280,7 @@ namespace VisionlineCommon
                 JsonConvert.SerializeObject(callbackSetup, jsonSettings),
                 defaultTimeout) is VisionlineCallback callback)
             {
-                return callback.Id;
+                return callback.id;
             }
 
             // An empty string, never null, signals that no callback id came back, so callers can
@@ -349,7 +346,7 @@ namespace VisionlineCommon
 
             var _ = webService.DoGetRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
-                new NameValueCollection(), // no parameters
+                queryString,
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorEmergencyOpen, enabled), jsonSettings),
                 defaultTimeout);
         }
@@ -365,7 +362,7 @@ namespace VisionlineCommon
 
             var _ = webService.DoGetRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
-                new NameValueCollection(), // no parameters
+                queryString,
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorCheckOut), jsonSettings),
                 defaultTimeout);
         }
@@ -384,7 +381,7 @@ namespace VisionlineCommon
 
             var _ = webService.DoGetRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
-                new NameValueCollection(), // no parameters
+                queryString,
                 JsonConvert.SerializeObject(command, jsonSettings),
                 defaultTimeout);
         }

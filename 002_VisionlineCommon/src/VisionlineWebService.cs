@@ -43,7 +43,7 @@ namespace VisionlineCommon
 
         #region Public Methods
 
-        public string SendRequest(string method, string path, NameValueCollection parameters, string body, int timeout)
+        public string DoGetRequest(string method, string path, NameValueCollection parameters, string body, int timeout)
         {
             int tryCount = 3;
 
@@ -51,7 +51,7 @@ namespace VisionlineCommon
             {
                 RequestResult result;
 
-                if (!string.IsNullOrWhiteSpace(sessionDetails.Key) || this.createSession(out bool lastAttempt))
+                if (!string.IsNullOrWhiteSpace(sessionDetails.accessKey) || this.createSession(out bool lastAttempt))
                 {
                     result = makeRequest(method, path, parameters, body, timeout);
                 }
@@ -83,9 +83,9 @@ namespace VisionlineCommon
         {
             try
             {
-                if (!string.IsNullOrWhiteSpace(sessionDetails.Key))
+                if (!string.IsNullOrWhiteSpace(sessionDetails.accessKey))
                 {
-                    var result = this.makeRequest("GET", "/session/" + sessionDetails.SessionID, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
+                    var result = this.makeRequest("GET", "/session/" + sessionDetails.id, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
                 }
                 clockOffset = DateTime.UtcNow;
             }
@@ -93,7 +93,7 @@ namespace VisionlineCommon
             {
             }
 
-            this.sessionDetails.Key = "";
+            this.sessionDetails.accessKey = "";
         }
 
         #endregion
@@ -163,7 +163,7 @@ namespace VisionlineCommon
                 }
                 else
                 {
-                    throw new Exception(string.Format("VisionlineWebService request returned status {0} on Method {1}, URL {2}: {3} (code {4}). Body: {5}", errorData.status, result.Method, result.URL, errorData.message, errorData.code, errorData.underlying));
+                    throw new Exception(string.Format("VisionlineWebService request returned status {0} on Method {1}, URL {2}: {3} (code {4}). Body: {5}", errorData.status, result.Method, result.URL, errorData.message, errorData.code, errorData.developerMessage));
                 }
             }
             else if (result.Status == HttpStatusCode.Unauthorized && !lastAttempt)
@@ -213,10 +213,10 @@ namespace VisionlineCommon
                     // Create the message to sign
                     string stringToSign = method + "\n" + contentMD5 + "\n" + contentTypes + "\n" + request.Headers["x-amz-security-token"] + "\n" + uri.PathAndQuery;
 
-                    HMACSHA1 hmacsha1 = new HMACSHA1(Encoding.UTF8.GetBytes(sessionDetails.Key));
+                    HMACSHA1 hmacsha1 = new HMACSHA1(Encoding.UTF8.GetBytes(sessionDetails.accessKey));
                     string messageSignature = Convert.ToBase64String(hmacsha1.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
 
-                    request.Headers.Add("Authorization", "SharedKeyLite " + sessionDetails.SessionID + ":" + messageSignature);
+                    request.Headers.Add("Authorization", "SharedKeyLite " + sessionDetails.id + ":" + messageSignature);
                 }
 
                 if (!string.IsNullOrWhiteSpace(requestBody))
@@ -294,7 +294,7 @@ namespace VisionlineCommon
         private Uri getURI(string path, NameValueCollection parameters)
         {
             var uriBuilder = new UriBuilder("https", address, port);
-            uriBuilder.Path = "/api" + path.TrimStart(new char[] { '/' });
+            uriBuilder.Path = "/api/" + path.TrimStart(new char[] { '/' });
 
             var q = HttpUtility.ParseQueryString(string.Empty);
             q.Add(parameters);

@@ -2,17 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using VisionlineImportPlugin;
-using IXLAVO.Util;
-using IXLAVO.Integration.Util;
-using IXLAVO.Integriti.Integration.Interface;
-using IXLAVO.Integriti.Integration.Interface.InterfaceTypes;
-using Stack = IXLAVO.Integration.Util.Stack;
+using IR.Util;
+using IR.Integration.Util;
+using IR.Integriti.Integration.Interface;
+using IR.Integriti.Integration.Interface.InterfaceTypes;
+using Stack = IR.Integration.Util.Stack;
+using InterfaceTypes = IR.Integriti.Integration.Interface.InterfaceTypes;
 using VisionlineCommon;
 
 namespace VisionlineImportPlugin.PluginDescription {
 	public static class VisionlineCommandInvoker {
 		/// <summary>
-		/// Sends one command to the lock web service, addressed through the device's gateway.
+		/// Sends one command to the lock web service, addressed through the plug-in device.
 		/// </summary>
 		public static bool InvokeCommand( InterfaceTypes.DeviceInfo deviceInfo, long commandId, string serializedCommandData )
 		{
@@ -20,14 +21,14 @@ namespace VisionlineImportPlugin.PluginDescription {
 
 			BaseCommand command = IntegrationSerializeHelper.DeserializeItem< BaseCommand >( serializedCommandData );
 
-			// Non-gateway devices take the settings and connection of their parent, one level up;
-			// the parent is expected to be the gateway.
-			if( deviceInfo.DeviceType != InterfaceTypes.DeviceType.Gateway ) {
+			// Other devices take the settings and connection of their parent, one level up;
+			// the parent is expected to be the plug-in device.
+			if( deviceInfo.DeviceType != InterfaceTypes.DeviceType.Plugin ) {
 				deviceInfo = deviceInfo.Parent;
 			}
 
-			VisionlineServerData vlServerData = IntegrationSerializeHelper.DeserializeItem< VisionlineServerData >( deviceInfo.SerializedSettingsData );
-			LoggingOracle logOracle = Logger.GetLoggingOracle( PluginMain.PluginID, Guid.Parse( vlServerData.DeviceEntryInfo.UID ) );
+			VisionlineServerData vlServerData = IntegrationSerializeHelper.DeserializeItem< VisionlineServerData >( deviceInfo.Attributes );
+			LoggingOracle logOracle = new LoggingOracle( VisionlineImportPluginDescription.IntegrationName, VisionlineImportPluginDescription.HostInterface, vlServerData.ConnectionDetails.LogLevel );
 
 			// Any id outside the handled cases falls through the switch to the exception below.
 			VisionlineCommand vlCmd = ( VisionlineCommand ) commandId;
@@ -37,10 +38,10 @@ namespace VisionlineImportPlugin.PluginDescription {
 						// The deserialized payload must be the type this command expects, because
 						// the "as" cast yields null on a mismatch.
 						VisionlineDoorCommandData CommandData = command as VisionlineDoorCommandData;
-						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorRef }:{ CommandData.CardRef }" );
+						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorId }" );
 
 						EstablishConnectionAndPerform( logOracle, deviceInfo, ( VisionlineWebService webService ) => {
-							webService.DoorTemporaryAccess( CommandData.DoorRef, CommandData.CardRef );
+							VisionlineRequestManager.SendDoorOpenCommand( webService, CommandData.DoorId, CommandData.Timeout );
 						} );
 						// True means the service call returned. Exceptions from it propagate
 						// instead of returning false.
@@ -50,10 +51,10 @@ namespace VisionlineImportPlugin.PluginDescription {
 
 				case VisionlineCommand.EmergencyOpen: {
 						VisionlineEmergencyOpenCommandData CommandData = command as VisionlineEmergencyOpenCommandData;
-						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.SecurityCenterRef }:{ CommandData.SecurityStationRef }:{ CommandData.CardRef }" );
+						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorId }" );
 
 						EstablishConnectionAndPerform( logOracle, deviceInfo, ( VisionlineWebService webService ) => {
-							webService.EmeregencyOpen( CommandData.SecurityCenterRef, CommandData.SecurityStationRef, CommandData.CardRef );
+							VisionlineRequestManager.SendEmergencyOpenCommand( webService, CommandData.DoorId, CommandData.Enable, CommandData.Timeout );
 						} );
 						return true;
 					}
@@ -61,10 +62,10 @@ namespace VisionlineImportPlugin.PluginDescription {
 
 				case VisionlineCommand.LockDoor: {
 						VisionlineDoorCommandData CommandData = command as VisionlineDoorCommandData;
-						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorRef }:{ CommandData.CardRef }" );
+						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorId }" );
 
 						EstablishConnectionAndPerform( logOracle, deviceInfo, ( VisionlineWebService webService ) => {
-							webService.LockDoor( CommandData.DoorRef, CommandData.CardRef );
+							VisionlineRequestManager.SendCheckOutCommand( webService, CommandData.DoorId, CommandData.Timeout );
 						} );
 						return true;
 					}
@@ -72,10 +73,10 @@ namespace VisionlineImportPlugin.PluginDescription {
 
 				case VisionlineCommand.OpenStand:{
 						VisionlineStandOpenCommandData CommandData = command as VisionlineStandOpenCommandData;
-						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.SecurityCenterRef }:{ CommandData.StandRef }:{ CommandData.CardRef }" );
+						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", $"Sending { vlCmd.ToString( ) } command to { CommandData.DoorId }" );
 
 						EstablishConnectionAndPerform( logOracle, deviceInfo, ( VisionlineWebService webService ) => {
-							webService.OpenStand( CommandData.SecurityCenterRef, CommandData.StandRef, CommandData.CardRef );
+							VisionlineRequestManager.SendStandOpenCommand( webService, CommandData.DoorId, CommandData.OpenTime, CommandData.Timeout );
 						} );
 						return true;
 					}
@@ -83,10 +84,10 @@ namespace VisionlineImportPlugin.PluginDescription {
 
 				case VisionlineCommand.Log: {
 						VisionlineUserCommandData CommandData = command as VisionlineUserCommandData;
-						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", "Sending " + vlCmd.ToString() + " command: " + CommandData.Description );
+						logOracle.LogInfo( deviceInfo, IRLogSource.IR_Comms, "-->>" + vlCmd.ToString() + "(" + commandId + ")", "Sending " + vlCmd.ToString() + " command: " + CommandData.UserId );
 
 						EstablishConnectionAndPerform( logOracle, deviceInfo, ( VisionlineWebService webService ) => {
-							webService.Log( CommandData.Description );
+							VisionlineRequestManager.CancelUser( webService, CommandData.UserId );
 						} );
 						return true;
 					}
@@ -96,29 +97,29 @@ namespace VisionlineImportPlugin.PluginDescription {
 		}
 
 		/// <summary>
-		/// Runs the action on the gateway's persisted web-service connection when one exists,
-		/// otherwise on a new connection opened from the gateway settings.
+		/// Runs the action on the device's persisted web-service connection when one exists,
+		/// otherwise on a new connection opened from the device settings.
 		/// </summary>
 		static void EstablishConnectionAndPerform( LoggingOracle logger, InterfaceTypes.DeviceInfo deviceInfo, Action< VisionlineWebService > action ) {
 			VisionlinePersistedConnection.VisionlineConnectionDetails activeConnection;
-			// The lookup is keyed by the gateway UID, so all doors under one gateway share its
+			// The lookup is keyed by the device id, so all doors under one device share its
 			// persisted connection. A missing entry leaves activeConnection null and falls through
 			// to a new connection.
-			VisionlinePersistedConnection.s_activePersistedConnections.TryGetValue( deviceInfo.UID, out activeConnection );
+			VisionlinePersistedConnection.s_activePersistedConnections.TryGetValue( deviceInfo.Id, out activeConnection );
 
 			if( activeConnection != null ) {
-				if( activeConnection.VisionlineWebService != null ) {
+				if( activeConnection.WebService != null ) {
 					logger.LogInfo( deviceInfo );
 					// The persisted connection stays open here and is not disposed, because the
 					// persisted-connection table keeps it.
-					action( activeConnection.VisionlineWebService );
+					action( activeConnection.WebService );
 					logger.LogComplete( deviceInfo );
 					return;
 				}
 			}
 
-			VisionlineServerData vlServerData = IntegrationSerializeHelper.DeserializeItem< VisionlineServerData >( deviceInfo.SerializedSettingsData );
-			VisionlineWebService vlConnection = new VisionlineWebService( vlServerData.DeviceEntryInfo.Address, vlServerData.DeviceEntryInfo.IpPort, vlServerData.DeviceEntryInfo.username, vlServerData.DeviceEntryInfo.password, logger );
+			VisionlineServerData vlServerData = IntegrationSerializeHelper.DeserializeItem< VisionlineServerData >( deviceInfo.Attributes );
+			VisionlineWebService vlConnection = new VisionlineWebService( vlServerData.ConnectionDetails.Address, vlServerData.ConnectionDetails.Port, vlServerData.ConnectionDetails.Username, vlServerData.ConnectionDetails.Password, logger );
 			logger.LogInfo( deviceInfo );
 			action( vlConnection );
 			logger.LogComplete( deviceInfo );

@@ -9,7 +9,6 @@ namespace VisionlineImportPlugin.PluginDescription
     using DevExpress.XtraEditors.Repository;
 
     using IR.Integration.Util;
-    using IR.Integriti.Common;
     using IR.Integriti.Integration.Interface;
     using IR.Integriti.Integration.Interface.InterfaceTypes;
 
@@ -64,7 +63,7 @@ namespace VisionlineImportPlugin.PluginDescription
         /// <summary>
         /// Gets the description of this plugin.
         /// </summary>
-        public string PluginName => IntegrationName + " - " + Path.GetExtensionlessFileNameFromPath(Assembly.GetExecutingAssembly().Location);
+        public string PluginName => IntegrationName + " - " + System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location);
 
         /// <summary>
         /// The initialize.
@@ -205,7 +204,7 @@ namespace VisionlineImportPlugin.PluginDescription
             // The choices merge the device's alarm types with the defaults. Distinct uses the
             // alarm type's own equality, and ToDictionary throws ArgumentException if two
             // remaining entries share an Id.
-            AssignExtraEditor(serverData.ConnectionDetails, "DeviceAlarmTypes", serverData.DeviceAlarmTypes.Concat(VisionlinePersistedConnection.DefaultAlarmTypes).Distinct().ToDictionary(_ => (object)_.Id, _ => _.ToString()));
+            AssignExtraEditor(serverData.ConnectionDetails, "DeviceAlarmTypes", serverData.DeviceAlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().ToDictionary(_ => (object)_.id, _ => _.name));
             // Only the connection details reach the editor; SerializeDeviceAttributes merges them
             // back into the full server data.
             return serverData.ConnectionDetails;
@@ -257,9 +256,9 @@ namespace VisionlineImportPlugin.PluginDescription
                 // Same merged list as the default editor, sorted by display text and keyed by Id,
                 // so checked values line up with the dictionary keys built in
                 // RetrieveAttributesForDefaultEditor.
-                foreach (var Type in serverData.DeviceAlarmTypes.Concat(VisionlinePersistedConnection.DefaultAlarmTypes).Distinct().OrderBy(_ => _.ToString()))
+                foreach (var Type in serverData.DeviceAlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().OrderBy(_ => _.name))
                 {
-                    items.Items.Add(Type.Id, Type.ToString());
+                    items.Items.Add(Type.id, Type.name);
                 }
 
                 return items;
@@ -299,7 +298,7 @@ namespace VisionlineImportPlugin.PluginDescription
         /// </param>
         public void AssignDeviceIntegritiAPI(DeviceInfo device, IApi integritiAPI)
         {
-            Common.UpdateIdFrom(device, integritiAPI);
+            VisionlinePersistedConnection.AssignDeviceIntegritiAPI(device, integritiAPI);
         }
 
         /// <summary>
@@ -321,7 +320,7 @@ namespace VisionlineImportPlugin.PluginDescription
             HostInterface.GetLicense(device, FEATURE_NUMBER, IntegrationName);
 
             // Start runs only after both the version check and the license request have returned.
-            VisionlinePersistedConnection.Start(device);
+            VisionlinePersistedConnection.BeginPersistedConnection(device);
         }
 
         /// <summary>
@@ -333,7 +332,7 @@ namespace VisionlineImportPlugin.PluginDescription
         public void StopPersistedConnection(Guid deviceId)
         {
             // No device-type check here; Stop receives every id it is given.
-            VisionlinePersistedConnection.Stop(deviceId);
+            VisionlinePersistedConnection.StopPersistedConnection(deviceId);
         }
 
         /// <summary>
@@ -371,15 +370,15 @@ namespace VisionlineImportPlugin.PluginDescription
 
             // These ids are what GetCommand and InvokeCommand receive back, so renumbering here
             // needs matching changes in the switch in GetCommand.
-            commands.Add(new PluginCommand() { CommandId = 1, CommandName = nameof(VisioninePluginCommands.VisionlineDoorCommand) });
+            commands.Add(new PluginCommand() { CommandId = 1, CommandName = nameof(VisionlineCommand.TemporaryAccessDoor) });
 
-            commands.Add(new PluginCommand() { CommandId = 2, CommandName = nameof(VisioninePluginCommands.VisionlineEmergencyOpenCommand) });
+            commands.Add(new PluginCommand() { CommandId = 2, CommandName = nameof(VisionlineCommand.EmergencyOpen) });
 
-            commands.Add(new PluginCommand() { CommandId = 3, CommandName = nameof(VisioninePluginCommands.VisionlineStandOpenCommand) });
+            commands.Add(new PluginCommand() { CommandId = 3, CommandName = nameof(VisionlineCommand.LockDoor) });
 
-            commands.Add(new PluginCommand() { CommandId = 4, CommandName = nameof(VisioninePluginCommands.VisionlinePersonTokenCommand) });
+            commands.Add(new PluginCommand() { CommandId = 4, CommandName = nameof(VisionlineCommand.OpenStand) });
 
-            commands.Add(new PluginCommand() { CommandId = 5, CommandName = nameof(VisioninePluginCommands.VisionlineUpsertPersonCommand) });
+            commands.Add(new PluginCommand() { CommandId = 5, CommandName = nameof(VisionlineCommand.Log) });
 
             return commands;
         }
@@ -442,7 +441,7 @@ namespace VisionlineImportPlugin.PluginDescription
         /// </returns>
         public bool InvokeCommand(DeviceInfo deviceInfo, Int64 commandId, string serializedCommandData)
         {
-            return VisionlineInvokeCommand.InvokeCommand(deviceInfo, commandId, serializedCommandData);
+            return VisionlineCommandInvoker.InvokeCommand(deviceInfo, commandId, serializedCommandData);
         }
     }
 }

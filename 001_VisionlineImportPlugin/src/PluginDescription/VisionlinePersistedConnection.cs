@@ -1,5 +1,4 @@
 using IR.Integration.Util;
-using IR.Integriti.Common;
 using IR.Integriti.DbObjects;
 using IR.Integriti.Integration.Interface;
 using IR.Integriti.Integration.Interface.InterfaceTypes;
@@ -38,7 +37,7 @@ namespace VisionlineImportPlugin.PluginDescription
         /// </summary>
         private static Timer s_pausedCheckorRestoringTimer = new Timer(CheckConnectThread, null, 60000, 60000);  // Every 60 seconds
 
-        private static IR.Integriti.Integration.Interface.IHostInterface PluginHelper => CommonConstants.GetHostInterface();
+        private static IR.Integriti.Integration.Interface.IHostInterface PluginHelper => VisionlineImportPluginDescription.HostInterface;
 
         #region API Methods
 
@@ -76,7 +75,7 @@ namespace VisionlineImportPlugin.PluginDescription
         {
             PluginHelper.CheckLicense(19, false);
 
-            var serverData = IntegrationSerializeHelper.DeserializeItem<VisionlineServerData>(device.ConnectionString);
+            var serverData = IntegrationSerializeHelper.DeserializeItem<VisionlineServerData>(device.Attributes);
             var savedServerClient = CreateConnectionDetails(device);
             savedServerClient.IntegritiApi = integritiAPI;
 
@@ -85,16 +84,15 @@ namespace VisionlineImportPlugin.PluginDescription
         }
         private static VisionlineConnectionDetails CreateConnectionDetails(DeviceInfo serverInfo)
         {
-            var serverData = IntegrationSerializeHelper.DeserializeItem<VisionlineServerData>(serverInfo.ConnectionString);
+            var serverData = IntegrationSerializeHelper.DeserializeItem<VisionlineServerData>(serverInfo.Attributes);
             var serverClient = new VisionlineConnectionDetails();
-            serverClient.ServerData = serverData.ServerDetails;
+            serverClient.ServerData = serverData.ConnectionDetails;
             serverClient.DeviceId = serverInfo.Id;
             serverClient.Device = serverInfo;
-            serverClient.Name = serverData.Name;
+            serverClient.Name = serverInfo.Name;
             // ValidCardStatusChanges holds comma separated status names, which are turned into the
             // filter used by ProcessCardChangeEvent.
-            serverClient.ValidCardChangeTypes = Misc.ConvertCommaSeparatedStringToEnumList<CardStatusEnum>(serverData.ServerDetails.ValidCardStatusChanges);
-            serverClient.Connection = CommonConstants.GetConnection(CommonConstants.PluginId, PluginHelper, serverData.ServerDetails.Id);
+            serverClient.ValidCardChangeTypes = Misc.ConvertCommaSeparatedStringToEnumList<CardStatusEnum>(serverData.ConnectionDetails.ValidCardStatusChanges);
             return serverClient;
         }
 
@@ -104,7 +102,7 @@ namespace VisionlineImportPlugin.PluginDescription
             // are ignored.
             if (!s_activePersistedConnections.TryGetValue(deviceInfo.Id, out var serverClient)) return;
 
-            serverClient.WebService = new VisionlineWebService(serverClient.Connection, serverClient.ServerData.WebServiceAddress, serverClient.ServerData.ProductName);
+            serverClient.WebService = new VisionlineWebService(serverClient.ServerData.Address, serverClient.ServerData.Port, serverClient.ServerData.Username, serverClient.ServerData.Password, new LoggingOracle(VisionlineImportPluginDescription.IntegrationName, PluginHelper, serverClient.ServerData.LogLevel));
 
             // Connect has already reported the failure, so the device is paused without also being
             // marked offline. The timer then retries it.
@@ -122,19 +120,15 @@ namespace VisionlineImportPlugin.PluginDescription
                     serverClient.DatabaseManager = null;
                 }
 
-                serverClient.DatabaseManager = new VisionlineCommon.DatabaseManager(
-                    serverClient.ServerData.DbServerAddress,
-                    serverClient.ServerData.DatabaseName,
-                    serverClient.ServerData.Username,
-                    serverClient.ServerData.Password,
-                    serverClient.IntegritiApi);
+                serverClient.DatabaseManager = new VisionlineCommon.DatabaseManager(serverClient.IntegritiApi);
 
                 // The order matters: the device is marked connecting, doors and alarms are
-                // refreshed, callbacks are subscribed, and only then is the device marked
+                // refreshed, users are imported, callbacks are subscribed, and only then is the device marked
                 // connected. Any exception, including a failed subscription, is reported as a
                 // connection failure.
                 serverClient.IntegritiApi.SetDeviceConnecting(serverClient.Device);
                 VisionlineImportHelpers.RefreshDoorsAndAlarms(serverClient);
+                VisionlineUserImporter.InitialImportUsers(serverClient);
 
                 if (!StartPersistedConnection(serverClient))
                     throw new Exception("Failed to start connection to Visionline WebService");
@@ -227,7 +221,7 @@ namespace VisionlineImportPlugin.PluginDescription
                 // so that teardown still completes.
                 if (!string.IsNullOrWhiteSpace(serverClient.CallbackId))
                 {
-                    DatabaseObjects.VisionlineWebServiceHelpers.RemoveCallbackClient(serverClient.DatabaseManager, serverClient.CallbackId);
+                    VisionlineRequestManager.DeleteCallback(serverClient.WebService, serverClient.CallbackId);
                 }
             }
             catch (Exception e)
@@ -330,28 +324,28 @@ namespace VisionlineImportPlugin.PluginDescription
 
             if (details.ServerData.LogCardChanges || details.ServerData.ProcessGuestCards || details.ServerData.ProcessUserCards)
             {
-                setup.Resources.Cards = new VisionlineCardCallbackSetup();
+                setup.resources.cards = new VisionlineCardCallbackSetup();
             }
 
-            // EventIds is a comma separated list of integers, for example "12,40" becomes [12,
+            // DeviceAlarmTypes is a comma separated list of integers, for example "12,40" becomes [12,
             // 40]. int.Parse throws on an empty entry such as "12,,40". That happens outside the
             // try below, so it reaches Connect and is reported as a connection failure.
-            if (details.ServerData.MonitorEvents && !string.IsNullOrWhiteSpace(details.ServerData.EventIds))
+            if (details.ServerData.MonitorEvents && !string.IsNullOrWhiteSpace(details.ServerData.DeviceAlarmTypes))
             {
-                setup.Resources.Events = new VisionlineEventCallbackSetup
+                setup.resources.events = new VisionlineEventCallbackSetup
                 {
-                    EventIds = details.ServerData.EventIds.Split(',').Select(s => int.Parse(s)).ToList()
+                    eventCode = details.ServerData.DeviceAlarmTypes.Split(',').Select(s => int.Parse(s)).ToList()
                 };
             }
 
             if (details.ServerData.MonitorEMIEvents)
             {
-                setup.Resources.EMIEvents = new VisionlineEMIEventCallbackSetup();
+                setup.resources.emiEvents = new VisionlineEMIEventCallbackSetup();
             }
 
             try
             {
-                details.CallbackId = DatabaseObjects.VisionlineWebServiceHelpers.CreateCallback(details.DatabaseManager, setup);
+                details.CallbackId = VisionlineRequestManager.SetUpCallback(details.WebService, setup);
                 // An empty callback id counts as a failure. The method returns false, and Connect
                 // turns that into an exception.
                 if (string.IsNullOrWhiteSpace(details.CallbackId))
@@ -388,7 +382,7 @@ namespace VisionlineImportPlugin.PluginDescription
                 // VisionlineConnectionDetails.
                 if (details == null)
                 {
-                    CommonConstants.MyPluginHelper.WriteInvalidStateMessage();
+                    PluginHelper.WriteInvalidStateMessage();
                     return;
                 }
 
@@ -399,7 +393,7 @@ namespace VisionlineImportPlugin.PluginDescription
                     VisionlineCallback callback = null;
                     try
                     {
-                        callback = DatabaseObjects.VisionlineWebServiceHelpers.GetCallback(details.DatabaseManager, details.CallbackId);
+                        callback = VisionlineRequestManager.GetCallback(details.WebService, details.CallbackId);
                         // If the connection was stopped while this request was in flight, the
                         // result is dropped without being processed.
                         if (!details.Running)
@@ -432,25 +426,25 @@ namespace VisionlineImportPlugin.PluginDescription
                     // goes on.
                     try
                     {
-                        if (callback?.Resources?.Cards != null)
+                        if (callback?.resources?.cards != null)
                         {
-                            foreach (var cardChange in callback.Resources.Cards)
+                            foreach (var cardChange in callback.resources.cards)
                             {
                                 ProcessCardChangeEvent(cardChange, details);
                             }
                         }
 
-                        if (callback?.Resources?.Events != null)
+                        if (callback?.resources?.events != null)
                         {
-                            foreach (var eventData in callback.Resources.Events)
+                            foreach (var eventData in callback.resources.events)
                             {
                                 ProcessEvent(details, eventData);
                             }
                         }
 
-                        if (callback?.Resources?.EMIEvents != null)
+                        if (callback?.resources?.emiEvents != null)
                         {
-                            foreach (var emiEvent in callback.Resources.EMIEvents)
+                            foreach (var emiEvent in callback.resources.emiEvents)
                             {
                                 ProcessEMIEvent(details, emiEvent);
                             }
@@ -471,12 +465,12 @@ namespace VisionlineImportPlugin.PluginDescription
             }
             catch (Exception e)
             {
-                CommonConstants.MyPluginHelper.WriteLogMessage("The callback listener failed", e);
+                PluginHelper.WriteLogMessage("The callback listener failed", e);
             }
             finally
             {
                 // This runs on every exit, including early returns and aborts.
-                CommonConstants.MyPluginHelper.WriteLogMessage(LogLevel.Information, "The callback listener has stopped");
+                PluginHelper.WriteLogMessage(LogLevel.Information, "The callback listener has stopped");
             }
         }
 
@@ -507,15 +501,15 @@ namespace VisionlineImportPlugin.PluginDescription
         {
             // The allowed statuses come from ValidCardStatusChanges. When that list is empty,
             // every card change is skipped.
-            if (!(details.ValidCardChangeTypes.Contains(cardChange.Status)))
+            if (!(details.ValidCardChangeTypes.Contains(cardChange.status)))
             {
-                details.IntegritiApi.WriteLogMessage(LogLevel.Debug, string.Format("Skipping processing of card change ({0}={1}:{2})", cardChange.Id, cardChange.Status, cardChange.CardNumber));
+                details.IntegritiApi.WriteLogMessage(LogLevel.Debug, string.Format("Skipping processing of card change ({0}={1}:{2})", cardChange.cardNameID, cardChange.status, cardChange.serialNumber));
                 return;
             }
 
             if (details.ServerData.LogCardChanges)
             {
-                details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Received card change for card '{cardChange.Id}': status {cardChange.Status}, type {cardChange.Type}, description '{cardChange.Description}', start {cardChange.StartTime}, end {cardChange.EndTime}, guests {cardChange.AffectedGuests}, doors {cardChange.AffectedDoors}, number '{cardChange.CardNumber}'", details.Device, null, (Transitions)8002, (Levels)3, DateTimeOffset.Now);
+                details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Received card change for card '{cardChange.cardNameID}': status {cardChange.status}, registration {cardChange.registrationNumber}, room {cardChange.mainGuestRoom}, start {cardChange.startTime}, end {cardChange.expireTime}, number '{cardChange.serialNumber}'", details.Device, null, (Transitions)8002, (Levels)3, DateTimeOffset.Now);
             }
 
             if (!details.ServerData.ProcessGuestCards && !details.ServerData.ProcessUserCards)
@@ -524,9 +518,9 @@ namespace VisionlineImportPlugin.PluginDescription
             }
 
             // Actually read the card from the DB to get the permissions
-            VisionlineCommon.VisionlineCard card = DatabaseObjects.VisionlineWebServiceHelpers.GetCardFromSerialCode(details.DatabaseManager, cardChange.Id);
-            bool isGuestCard = VisionlineHelpers.IsGuestCard(card);
-            if (card?.UserGuid != null)
+            VisionlineCommon.VisionlineCard card = VisionlineRequestManager.GetCard(details.WebService, cardChange.cardNameID);
+            bool isGuestCard = card != null && Util.IsGuestCard(card);
+            if (card?.cardHolder != null)
             {
                 // The guest and user filters only apply when the card has a holder. A card without
                 // one always goes on to removal by card key.
@@ -538,13 +532,13 @@ namespace VisionlineImportPlugin.PluginDescription
             }
 
             // Cards that could not be found in visionline, or are no longer plainly assigned, are removed from their user
-            if (string.IsNullOrWhiteSpace(card?.UserGuid) || cardChange.Status != (CardStatusEnum)1 || card.SelectiveAccess)
+            if (string.IsNullOrWhiteSpace(card?.cardHolder) || cardChange.status != (CardStatusEnum)1 || card.cancelled)
             {
-                ProcessCard(details, card, cardChange.CardNumber);
+                ProcessCard(details, card, cardChange.serialNumber);
                 return;
             }
 
-            ProcessCardChange(details, cardChange.Id);
+            ProcessCardChange(details, cardChange.cardNameID);
         }
 
         /// <summary>
@@ -555,18 +549,18 @@ namespace VisionlineImportPlugin.PluginDescription
         /// <param name="cardNumber">The number of the card to remove</param>
         private static void ProcessCard(VisionlineConnectionDetails details, VisionlineCommon.VisionlineCard card, string cardNumber)
         {
-            byte[] cardKey = VisionlineHelpers.GetCardKey(cardNumber, details.ServerData.CardNumberFormat);
+            byte[] cardKey = StreamConversion.Convert(cardNumber, details.ServerData.CardDataFormat);
 
             User user = null;
-            // Without a holder guid, the user is found by card key. Otherwise the user is found by
-            // the id combined from the holder and card-person guids.
-            if (string.IsNullOrWhiteSpace(card?.UserGuid))
+            // Without a holder, the user is found by card key. Otherwise the user is found by
+            // the id combined from the holder and the card id.
+            if (string.IsNullOrWhiteSpace(card?.cardHolder))
             {
-                user = details.WebService.GetUserFromCardKey(cardKey);
+                user = details.DatabaseManager.GetUserFromCardKey(cardKey);
             }
             else
             {
-                user = details.WebService.GetUserFromUserDbIdString(DatabaseObjects.VisionlineWebServiceHelpers.CreateGuidFromByteArrays(card.UserGuid, card.UserCardPersonGuid));
+                user = details.DatabaseManager.GetEntityWithVisionlineId<User>(DatabaseManager.GetUserCacheId(card.cardHolder, card.id));
             }
 
             if (user == null)
@@ -581,18 +575,18 @@ namespace VisionlineImportPlugin.PluginDescription
             if (details.ServerData.CardRemovedAction == CardRemovedAction.DeleteUser)
             {
                 // A user is deleted only when no cards remain and
-                // VisionlineHelpers.IsVisionlineUser accepts it. Otherwise the user is saved
+                // the user has a Visionline id. Otherwise the user is saved
                 // without the card.
-                if (!user.Cards.Any() && VisionlineHelpers.IsVisionlineUser(user))
+                if (!user.Cards.Any() && !string.IsNullOrWhiteSpace(Util.GetVisionlineId(user)))
                 {
-                    details.WebService.DeleteUser(user);
-                    details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Deleted user {user.AccountName} user id = {user.UserId} as it has no cards left", details.Device, null, (Transitions)8005, (Levels)3, DateTimeOffset.Now);
+                    details.DatabaseManager.DeleteEntity(user);
+                    details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Deleted user {user.Name} user id = {user.Id} as it has no cards left", details.Device, null, (Transitions)8005, (Levels)3, DateTimeOffset.Now);
                     return;
                 }
             }
 
-            details.WebService.AddOrUpdateUser(user, details.ServerData.UserTemplate);
-            details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Removed card '{cardNumber}' from user {user.AccountName} user id = {user.UserId}", details.Device, null, (Transitions)8004, (Levels)3, DateTimeOffset.Now);
+            details.DatabaseManager.EditEntity(user, details.ServerData.EditReason);
+            details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Removed card '{cardNumber}' from user {user.Name} user id = {user.Id}", details.Device, null, (Transitions)8004, (Levels)3, DateTimeOffset.Now);
         }
 
         /// <summary>
@@ -611,31 +605,31 @@ namespace VisionlineImportPlugin.PluginDescription
             }
 
             // Fetch the card
-            VisionlineCommon.VisionlineCard visionlineCard = DatabaseObjects.VisionlineWebServiceHelpers.GetCardFromSerialCode(details.DatabaseManager, cardId);
+            VisionlineCommon.VisionlineCard visionlineCard = VisionlineRequestManager.GetCard(details.WebService, cardId);
 
             var cardIdToUser = new Dictionary<string, User>();
-            string guid = DatabaseObjects.VisionlineWebServiceHelpers.CreateGuidFromByteArrays(visionlineCard.UserGuid, visionlineCard.UserCardPersonGuid);
-            var cardUser = details.WebService.GetUserFromUserDbIdString(guid);
+            string guid = DatabaseManager.GetUserCacheId(visionlineCard.cardHolder, visionlineCard.id);
+            var cardUser = details.DatabaseManager.GetEntityWithVisionlineId<User>(guid);
             if (cardUser != null)
             {
                 // The existing user, if any, is passed in keyed by the same combined id that
-                // GetUsersFromCards receives the card with.
+                // UpdateUsersFromCards receives the card with.
                 cardIdToUser.Add(guid, cardUser);
             }
-            List<User> users = VisionlineHelpers.GetUsersFromCards(details, new List<VisionlineCard> { visionlineCard }, cardIdToUser, false);
+            List<User> users = VisionlineUserImporter.UpdateUsersFromCards(details, new List<VisionlineCard> { visionlineCard }, cardIdToUser, false);
             foreach (var user in users)
             {
                 // A failure for one user is logged twice, once as a device event and once with the
                 // exception. The remaining users are still processed.
                 try
                 {
-                    details.WebService.AddOrUpdateUser(user, details.ServerData.UserTemplate);
-                    details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Processing card changed for user {user.AccountName} user id = {user.UserId}", details.Device, null, (Transitions)8004, (Levels)3, DateTimeOffset.Now);
+                    details.DatabaseManager.EditEntity(user, details.ServerData.EditReason);
+                    details.IntegritiApi.WriteLogMessage(LogLevel.Information, $"Processing card changed for user {user.Name} user id = {user.Id}", details.Device, null, (Transitions)8004, (Levels)3, DateTimeOffset.Now);
                 }
                 catch (Exception e)
                 {
-                    details.IntegritiApi.WriteLogMessage($"Failed to process card changed for user {user.AccountName} user id = {user.UserId}. {e.Message}", details.Device, null, (Transitions)8006, (Levels)3, DateTimeOffset.Now);
-                    details.IntegritiApi.WriteLogMessage("Failed to process card change for user " + user.AccountName + "[" + user.UserId + "]", e);
+                    details.IntegritiApi.WriteLogMessage($"Failed to process card changed for user {user.Name} user id = {user.Id}. {e.Message}", details.Device, null, (Transitions)8006, (Levels)3, DateTimeOffset.Now);
+                    details.IntegritiApi.WriteLogMessage("Failed to process card change for user " + user.Name + "[" + user.Id + "]", e);
                 }
             }
         }
@@ -648,29 +642,27 @@ namespace VisionlineImportPlugin.PluginDescription
         public static void ProcessEvent(VisionlineConnectionDetails details, VisionlineEventCallback eventData)
         {
             // Configured alarm types come before the built-in ones, so a configured type wins when
-            // both share the same Type. Unknown types get a fallback named after the enum value.
-            VisionlineAlarmType foundAlarm = details.AlarmTypes.Concat(VisionlineAlarmType.Alarms()).Distinct().FirstOrDefault(a => a.Type == (int)eventData.EventActionType);  // Check for an alarm with the specified activate and device events
+            // both share the same id. Unknown types get a fallback named after the event code.
+            VisionlineAlarmType foundAlarm = details.AlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().FirstOrDefault(a => a.id == (int)eventData.eventCode);  // Check for an alarm with the specified activate and device events
             if (foundAlarm == null)
             {
-                foundAlarm = new VisionlineAlarmType((int)eventData.EventActionType, eventData.EventActionType.ToString());
+                foundAlarm = new VisionlineAlarmType((int)eventData.eventCode, eventData.eventCode.ToString());
             }
 
             // This uses the event's own UTC time, while EMI events below are stamped with the time
             // they are processed.
-            details.IntegritiApi.WriteLogMessage(details.Device, null, foundAlarm.LogType, string.Format("{0}: Event source({1}) - eventDate({2}), eventServer({3})",
-                                                foundAlarm.Type,
-                                                eventData.EventSourceTypeId,
-                                                eventData.EventDate,
-                                                eventData.EventServer), Transitions.Triggered, eventData.EventDateUtc);
+            details.IntegritiApi.WriteLogMessage(details.Device, null, foundAlarm.name, string.Format("{0}: Event source({1}) - eventDate({2}), eventServer({3})",
+                                                foundAlarm.id,
+                                                eventData.doorID,
+                                                eventData.eventTime,
+                                                eventData.registrationNumber), Transitions.Triggered, Util.ConvertStringToDateTime(eventData.eventTime));
         }
 
         public static void ProcessEMIEvent(VisionlineConnectionDetails details, VisionlineEMIEventCallback eventData)
         {
-            details.IntegritiApi.WriteLogMessage(details.Device, null, eventData.EventType + " - ", string.Format("EMI event({0}) - source({1}), eventDate({2}), eventServer({3})",
-                                                eventData.EventId,
-                                                eventData.EventSource,
-                                                eventData.EventDateUtc,
-                                                eventData.EventServer), Transitions.Triggered, DateTimeOffset.Now);
+            details.IntegritiApi.WriteLogMessage(details.Device, null, eventData.eventCode + " - ", string.Format("EMI event({0}) - source({1})",
+                                                eventData.registrationNumber,
+                                                eventData.doorID), Transitions.Triggered, DateTimeOffset.Now);
         }
 
         #endregion

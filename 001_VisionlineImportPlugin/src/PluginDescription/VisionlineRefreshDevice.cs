@@ -39,18 +39,18 @@ namespace VisionlineImportPlugin.PluginDescription
             VisionlinePersistedConnection.VisionlineConnectionDetails persistedConnectionDetails;
             // Reuses the live service of this device's persisted connection when one exists;
             // otherwise a separate service is built from the stored connection details.
-            if (VisionlinePersistedConnection.s_activePersistedConnections.TryGetValue(deviceInfo.IntegritiId, out persistedConnectionDetails) && persistedConnectionDetails.Connection != null)
+            if (VisionlinePersistedConnection.s_activePersistedConnections.TryGetValue(deviceInfo.Id, out persistedConnectionDetails) && persistedConnectionDetails.WebService != null)
             {
-                service = persistedConnectionDetails.Connection;
+                service = persistedConnectionDetails.WebService;
             }
             else
             {
-                service = new VisionlineWebService(serverData.ConnectionDetails.Server, serverData.ConnectionDetails.Username, serverData.ConnectionDetails.Password, serverData.ConnectionDetails.UseHttps, pluginOracle);
+                service = new VisionlineWebService(serverData.ConnectionDetails.Address, serverData.ConnectionDetails.Port, serverData.ConnectionDetails.Username, serverData.ConnectionDetails.Password, pluginOracle);
             }
 
             ((IPluginLog)pluginOracle).InvokeCheckPoint(deviceInfo);
 
-            var alarmTypes = service.GetAlarmTypes();
+            var alarmTypes = VisionlineRequestManager.GetVisionlineAlarmTypes(service);
             // A null result keeps the previously stored alarm types, so one failed call does not
             // wipe the saved list.
             if (alarmTypes != null)
@@ -59,7 +59,7 @@ namespace VisionlineImportPlugin.PluginDescription
                 serverData.DeviceAlarmTypes = alarmTypes;
             }
 
-            var channels = service.GetDoorChannels("");
+            var channels = VisionlineRequestManager.GetDoors(service, "");
             // As with alarm types, a null result keeps the stored door list.
             if (channels != null)
             {
@@ -76,10 +76,10 @@ namespace VisionlineImportPlugin.PluginDescription
 
             deviceInfo.Attributes = IntegrationSerializeHelper.SerializeItem(serverData);
             
-            if (!VisionlineImportPluginDescription.IsPersistedConnection(deviceInfo.IntegritiId))
+            if (!VisionlinePersistedConnection.PersistedConnectionEnabled(deviceInfo.Id))
             {
                 ((IPluginLog)pluginOracle).InvokeCheckPoint(deviceInfo);
-                VisionlineCommon.VisionlineEventMonitor.RefreshConnectionsForAttributes(service);
+                service.Dispose();
             }
 
             // Counts come from serverData, so after a partial failure one of them reports the
