@@ -78,7 +78,7 @@ _ = Task.Run(() =>
     }
 });
 
-Console.WriteLine($"Lock server listening on https://127.0.0.1:{port}/api/");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Lock server listening on https://127.0.0.1:{port}/api/"));
 app.Run();
 
 Result Authorise(HttpRequest request, string body)

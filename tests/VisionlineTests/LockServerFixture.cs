@@ -23,9 +23,14 @@ namespace VisionlineTests
         private readonly Process process;
         private readonly List<string> output = new List<string>();
 
-        public LockServerFixture()
+        public LockServerFixture() : this(0)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+        }
+
+        /// <summary>Starts the lock server on the given port, or on a free one for 0.</summary>
+        internal LockServerFixture(int port)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
@@ -79,8 +84,14 @@ namespace VisionlineTests
 
         public void Dispose()
         {
-            if (!process.HasExited) process.Kill();
-            process.Dispose();
+            try
+            {
+                process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+                // Already stopped.
+            }
         }
     }
 }
