@@ -99,11 +99,11 @@ namespace IR.Integriti.Integration.Interface
     public class HostInterface : IHostInterface
     {
         private readonly Dictionary<string, PluginStore> stores = new Dictionary<string, PluginStore>();
+        private readonly List<string> log = new List<string>();
 
         public HostInterface(int version) { Version = version; }
 
         public int Version { get; set; }
-        public List<string> Log { get; } = new List<string>();
         public Dictionary<string, Dictionary<object, string>> ExtraEditors { get; } = new Dictionary<string, Dictionary<object, string>>();
 
         public PluginStore GetStore(string name)
@@ -139,10 +139,10 @@ namespace IR.Integriti.Integration.Interface
 
         internal void Add(string level, string message)
         {
-            lock (Log) Log.Add(level + ": " + message);
+            lock (log) log.Add(level + ": " + message);
         }
 
-        public string[] LogLines() { lock (Log) return Log.ToArray(); }
+        public string[] LogLines() { lock (log) return log.ToArray(); }
     }
 
     public interface IApi
