@@ -1,8 +1,9 @@
 // Stand-in for the host program's record types (IR.Integriti.DbObjects): plain records with custom fields.
 using System.Collections.Generic;
 using System;
-using System.Linq;
+using IR.Integration.Util;
 using IR.Integriti.DbObjects.CustomFieldDescriptors;
+using IR.Util;
 
 namespace IR.Integriti.DbObjects.CustomFieldDescriptors
 {
@@ -63,8 +64,8 @@ namespace IR.Integriti.DbObjects
         /// <summary>The card data bytes, held as their hex text in EncodedCardData.</summary>
         public byte[] CardData
         {
-            get { return Enumerable.Range(0, (EncodedCardData ?? "").Length / 2).Select(i => Convert.ToByte(EncodedCardData.Substring(i * 2, 2), 16)).ToArray(); }
-            set { EncodedCardData = string.Concat(value.Select(b => b.ToString("X2"))); }
+            get { return StreamConversion.Convert(EncodedCardData ?? "", CardDataFormat.Hexadecimal); }
+            set { EncodedCardData = StreamConversion.ToHexString(value); }
         }
 
         public string CardNumber { get; set; }
