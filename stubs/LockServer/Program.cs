@@ -30,7 +30,7 @@ app.Run(async context =>
     var request = context.Request;
     context.Response.Headers["x-amz-security-token"] = DateTime.UtcNow.ToString("R");
     var body = await new StreamReader(request.Body, Encoding.UTF8).ReadToEndAsync();
-    var path = request.Path.Value.TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(Uri.UnescapeDataString).ToArray();
+    var path = request.Path.Value.TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(WebUtility.UrlDecode).ToArray();
     var query = request.Query;
     Result result;
 

@@ -25,6 +25,7 @@ namespace VisionlineTests
             Assert.True(VisionlineRequestManager.GetDoor(service, "101").IsGuestDoor);
             Assert.Equal("Staff", VisionlineRequestManager.GetUser(service, "jsmith").userGroup);
             Assert.Equal("Staff", VisionlineRequestManager.GetUserGroup(service, "Staff").doorOperations.Single().doorGroups.Single());
+            Assert.Equal("OFFICE", VisionlineRequestManager.GetUserGroup(service, "Night staff").doorOperations.Single().doors.Single());
             Assert.Equal(new[] { 1122, 9001 }, VisionlineRequestManager.GetVisionlineAlarmTypes(service).Select(a => a.id));
         }
 
