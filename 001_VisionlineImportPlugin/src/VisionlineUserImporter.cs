@@ -73,8 +73,9 @@ namespace VisionlineImportPlugin
 				if (details.LastUpdatedDoors.AddMinutes(30) > DateTimeOffset.Now) return;
             }
 
-			// The load time is stamped before the reload starts.
-			details.LastUpdatedDoors = DateTimeOffset.Now;
+			// Until every door has loaded, the cache counts as stale, so a reload that fails partway
+			// is tried again on the next call.
+			details.LastUpdatedDoors = new DateTimeOffset();
 
 			details.Doors.Clear();
 			details.GuestDoorToCommonDoors.Clear();
@@ -97,6 +98,8 @@ namespace VisionlineImportPlugin
 					}
 				}
 			}
+
+			details.LastUpdatedDoors = DateTimeOffset.Now;
 		}
 
 		private static List<User> AddUsersToIntegriti(VisionlineConnectionDetails details, Dictionary<string, User> integritiUsersByVisId)
@@ -143,9 +146,10 @@ namespace VisionlineImportPlugin
 			return UpdateUsersFromCards(details, visionlineCards, integritiUsersByVisId, true);
 		}
 
-		private static List<VisionlineCard> GetAllCards(VisionlineConnectionDetails details)
+		private static List<VisionlineCard> GetAllCards(VisionlineConnectionDetails details, out bool allDoorsRead)
 		{
 			List<VisionlineCard> visionlineCards = new List<VisionlineCard>();
+			allDoorsRead = true;
 
 			//According to VLODBC.pdf from Visionline
 			//When finding cards Guest Cards may be returned that do not have a unique Owner. 
@@ -170,6 +174,7 @@ namespace VisionlineImportPlugin
 				}
 				catch (Exception)//we'll ocassionaly get an error from visionline when calling GetCards on doors don't ask me why
 				{
+					allDoorsRead = false;
 				}
 			}
 
@@ -427,10 +432,11 @@ namespace VisionlineImportPlugin
 			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Loading Cards from Visionline Sql DB");
 
 			var cards = new List<VisionlineCard>();
+			bool allDoorsRead;
 
 			// The door scan returns card stubs, so each card is fetched again by its id for full
 			// details.
-			foreach (var doorCard in GetAllCards(details))
+			foreach (var doorCard in GetAllCards(details, out allDoorsRead))
 			{
 				var card = VisionlineRequestManager.GetCard(details.WebService, doorCard.id);
 
@@ -441,13 +447,13 @@ namespace VisionlineImportPlugin
 			log.WriteLogMessage(LogLevel.Debug, string.Format("Updating User/Guest Details for {0} cards '{1}'", cards.Count, details.Device.Name));
 			
 			// Deletions below are made straight away, before the returned edits are saved by the
-			// caller.
+			// caller. None are made when a door's cards could not be read, as its guests would look gone.
 			var usersToEdit = UpdateUsersFromCards(details, cards, integritiUsersByVisId, true);
 
 			int deletions = 0;
 			foreach (var user in integritiUsersByVisId.Values)
 			{
-				if (WasUserUpdated(details, usersToEdit, user))
+				if (!allDoorsRead || WasUserUpdated(details, usersToEdit, user))
 					continue;
 
 				details.DatabaseManager.DeleteEntity(user);

@@ -28,7 +28,7 @@ namespace VisionlineCommon
 
         public static string ConvertDateTimeToCompatibleString(DateTime dateTime)
         {
-            return dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss");
+            return dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static String GetVisionlineId(User user)
@@ -41,8 +41,8 @@ namespace VisionlineCommon
             var visId = user.GetCustomFieldValue(DatabaseManager.VISIONLINE_ID_CUSTOM_FIELD_NAME) as string;
 
             // Guests include users whose ID is a hardware model followed by a dash, such as
-            // "ISC-4003-N-7". A user with no ID string reaches StartsWith on null.
-            if (visHardware.Any(h => visId.StartsWith(h + "-")))
+            // "ISC-4003-N-7". A user with no ID string is left to the guest flag below.
+            if (visId != null && visHardware.Any(h => visId.StartsWith(h + "-")))
                 return true;
 
             var guestValue = user.GetCustomFieldValue(DatabaseManager.VISIONLINE_ISGUEST_CUSTOM_FIELD_NAME);

@@ -75,7 +75,7 @@ namespace VisionlineCommon
     {
         public static string ToVisionlineString(this DateTime dateTime)
         {
-            return dateTime.ToString(Util.VISIONLINE_DATETIME_FORMAT);
+            return dateTime.ToString(Util.VISIONLINE_DATETIME_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 

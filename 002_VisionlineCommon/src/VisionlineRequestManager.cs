@@ -74,7 +74,7 @@ namespace VisionlineCommon
             var queryString = new NameValueCollection
             {
                 { "timeout", timeoutSeconds.ToString() },
-                { Constants.lastUpdatedParam, updatedSince.ToString() },
+                { Constants.lastUpdatedParam, updatedSince.ToVisionlineString() },
             };
 
             // The type filter is added only when at least one type is given, so an empty list asks

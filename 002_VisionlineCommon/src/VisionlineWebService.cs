@@ -85,7 +85,7 @@ namespace VisionlineCommon
             {
                 if (!string.IsNullOrWhiteSpace(sessionDetails.accessKey))
                 {
-                    var result = this.makeRequest("GET", "/session/" + sessionDetails.id, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
+                    var result = this.makeRequest("DELETE", "/session/" + sessionDetails.id, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
                 }
                 clockOffset = DateTime.UtcNow;
             }
@@ -193,6 +193,7 @@ namespace VisionlineCommon
 
                 request.Method = method;
                 request.Date = clockOffset;
+                request.Headers.Add("x-amz-security-token", clockOffset.ToString("R"));
 
                 var body = Encoding.UTF8.GetBytes(requestBody);
                 string contentTypes = "";
@@ -311,16 +312,16 @@ namespace VisionlineCommon
 
         private void SetClockOffset(string rfc1123dateString)
         {
-            if (!DateTime.TryParseExact(rfc1123dateString.Remove(rfc1123dateString.LastIndexOf(" ")), new string[] { "ddd, dd MMM yyyy HH':'mm':'ss" }, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AssumeLocal, out this.clockOffset))
+            if (rfc1123dateString == null || !DateTime.TryParseExact(rfc1123dateString.Remove(rfc1123dateString.LastIndexOf(" ")), new string[] { "ddd, dd MMM yyyy HH':'mm':'ss" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out this.clockOffset))
             {
-                if (!DateTime.TryParse(rfc1123dateString, out this.clockOffset))
+                if (DateTime.TryParse(rfc1123dateString, out this.clockOffset))
                 {
                     this.clockOffset = this.clockOffset.ToUniversalTime();
                     return;
                 }
-            }
 
-            this.clockOffset = DateTime.UtcNow;
+                this.clockOffset = DateTime.UtcNow;
+            }
         }
 
         public void Dispose() { this.ClearCurrentSession(); }

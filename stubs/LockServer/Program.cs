@@ -2,9 +2,11 @@
 // over HTTPS on 127.0.0.1 with a self-signed certificate made at start. Its data (doors, members, member groups,
 // cards, alarm types and alarms) is read from a JSON file and kept in memory. The locks are simulated: a door
 // command prints what the lock would do, and a line typed on the console makes a lock report an event.
+// A signed request must carry a date within 15 minutes of the server's clock, which each answer tells.
 //
 // Usage: LockServer <port> [data.json]
-// Console: "event <door> <code> [card]", "emi <door> <code>", "end-sessions".
+// Console: "event <door> <code> [card]", "emi <door> <code>", "end-sessions", "clock <minutes>" (sets the server's
+// clock that far from this machine's), "fault [door]" (that door's record and cards cannot be read; none without a door).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,6 +21,8 @@ var data = JsonNode.Parse(File.ReadAllText(dataPath)).AsObject();
 var sessions = new Dictionary<string, string>();
 var subscriptions = new Dictionary<string, Subscription>();
 var gate = new object();
+var clockSkew = TimeSpan.Zero;
+string faultyDoor = null;
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
@@ -28,7 +32,7 @@ var app = builder.Build();
 app.Run(async context =>
 {
     var request = context.Request;
-    context.Response.Headers["x-amz-security-token"] = DateTime.UtcNow.ToString("R");
+    context.Response.Headers["x-amz-security-token"] = DateTime.UtcNow.Add(clockSkew).ToString("R");
     var body = await new StreamReader(request.Body, Encoding.UTF8).ReadToEndAsync();
     var path = request.Path.Value.TrimEnd('/').Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(WebUtility.UrlDecode).ToArray();
     var query = request.Query;
@@ -98,15 +102,22 @@ Result Authorise(HttpRequest request, string body)
     var contentType = body.Length > 0 ? request.ContentType : "";
     var toSign = request.Method + "\n" + request.Headers["Content-MD5"] + "\n" + contentType + "\n" + request.Headers["x-amz-security-token"] + "\n" + target;
     var signature = Convert.ToBase64String(new HMACSHA1(Encoding.UTF8.GetBytes(key)).ComputeHash(Encoding.UTF8.GetBytes(toSign)));
-    return signature == parts[1] ? null : Error(401, 40101, "Signature does not match");
+    if (signature != parts[1]) return Error(401, 40101, "Signature does not match");
+    var sent = DateTime.TryParseExact(request.Headers["x-amz-security-token"], "R", null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var date) ? date : DateTime.MinValue;
+    return (sent - DateTime.UtcNow.Add(clockSkew)).Duration() <= TimeSpan.FromMinutes(15) ? null : Error(401, 40101, "Request date is missing or off the server's clock");
 }
 
 Result Handle(string method, string[] path, IQueryCollection query, string body)
 {
-    if (method == "GET" && path.Length == 2 && path[0] == "session")
+    if (method == "DELETE" && path.Length == 2 && path[0] == "session")
     {
         sessions.Remove(path[1]);
         return Ok(null);
+    }
+
+    if (method == "GET" && faultyDoor != null && (path.Length > 2 && path[1] == "door" ? path[2] : query["door"].ToString()) == faultyDoor)
+    {
+        return Error(500, 50000, "Door " + faultyDoor + " does not answer");
     }
 
     var resource = method + " " + string.Join("/", path.Take(2)) + (path.Length > 2 ? "/{id}" : "");
@@ -245,8 +256,15 @@ string Command(string[] words)
         case "end-sessions":
             sessions.Clear();
             return "All sessions ended";
+        case "clock" when words.Length >= 2:
+            clockSkew = TimeSpan.FromMinutes(int.Parse(words[1]));
+            return $"Server clock is {words[1]} minutes from this machine's";
+        case "fault":
+            var mended = faultyDoor;
+            faultyDoor = words.ElementAtOrDefault(1);
+            return faultyDoor == null ? $"Door {mended} answers again" : $"Door {faultyDoor} does not answer";
         default:
-            return "Commands: event <door> <code> [card] | emi <door> <code> | end-sessions";
+            return "Commands: event <door> <code> [card] | emi <door> <code> | end-sessions | clock <minutes> | fault [door]";
     }
 }
 

@@ -183,11 +183,33 @@ namespace VisionlineTests
         }
 
         [Fact]
+        public void ADoorThatCannotBeReadLeavesNoPartDoorListAndDeletesNoGuests()
+        {
+            var host = new TestHost(server.Port);
+            var details = host.Connected();
+            server.Type("fault POOL");
+            server.WaitFor("Door POOL does not answer");
+            Assert.ThrowsAny<System.Exception>(() => VisionlineUserImporter.LoadVisionlineDoors(details));
+            server.Type("fault");
+            server.WaitFor("Door POOL answers again");
+
+            VisionlineUserImporter.InitialImportUsers(details);
+            Assert.Equal(new[] { "Door 101", "Door POOL" }, Permissions(host.User("ISC-4003-N-G1")));
+
+            server.Type("fault 101");
+            server.WaitFor("Door 101 does not answer");
+            VisionlineUserImporter.InitialImportUsers(details);
+            server.Type("fault");
+            server.WaitFor("Door 101 answers again");
+            Assert.NotNull(host.User("ISC-4003-N-G1"));
+        }
+
+        [Fact]
         public void AFailedPollPausesTheDeviceUntilTheServerIsBack()
         {
             var own = new LockServerFixture();
             var host = new TestHost(own.Port);
-            host.Register();
+            var details = host.Register();
             VisionlinePersistedConnection.BeginPersistedConnection(host.Device);
             try
             {
@@ -197,6 +219,12 @@ namespace VisionlineTests
 
                 own = new LockServerFixture(own.Port);
                 Assert.True(TestHost.Eventually(() => host.Api.DeviceState(host.Device) == "Online", 40));
+
+                // Stopped while paused, the device lets go of its web service.
+                own.Dispose();
+                Assert.True(TestHost.Eventually(() => host.Api.DeviceState(host.Device) == "Offline", 20));
+                host.Plugin.StopPersistedConnection(host.Device.Id);
+                Assert.Null(details.WebService);
             }
             finally
             {

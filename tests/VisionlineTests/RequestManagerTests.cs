@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using VisionlineCommon;
 using Xunit;
 
@@ -42,9 +44,17 @@ namespace VisionlineTests
         public void ReadsAlarmsSinceATimeOfTheGivenTypes()
         {
             var types = new List<VisionlineAlarmType> { new VisionlineAlarmType(1122, "Door forced open") };
-
-            Assert.Equal(new[] { "A1" }, VisionlineRequestManager.GetAlarmsSinceTime(service, types, new DateTime(2026, 11, 1)).Select(a => a.id));
-            Assert.Equal(new[] { "A2" }, VisionlineRequestManager.GetAlarmsSinceTime(service, new List<VisionlineAlarmType>(), new DateTime(2026, 12, 5)).Select(a => a.id));
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(new[] { "A1" }, VisionlineRequestManager.GetAlarmsSinceTime(service, types, new DateTime(2026, 11, 1)).Select(a => a.id));
+                Assert.Equal(new[] { "A2" }, VisionlineRequestManager.GetAlarmsSinceTime(service, new List<VisionlineAlarmType>(), new DateTime(2026, 12, 5)).Select(a => a.id));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -114,6 +124,19 @@ namespace VisionlineTests
             server.Type("end-sessions");
             server.WaitFor("All sessions ended");
             Assert.Equal("OFFICE", VisionlineRequestManager.GetDoor(service, "OFFICE").id);
+
+            // Requests carry the server's clock, which its answers tell, not this machine's.
+            server.Type("clock 60");
+            server.WaitFor("Server clock is 60 minutes");
+            try
+            {
+                Assert.Equal("POOL", VisionlineRequestManager.GetDoor(service, "POOL").id);
+            }
+            finally
+            {
+                server.Type("clock 0");
+                server.WaitFor("Server clock is 0 minutes");
+            }
 
             var wrong = server.Connect("wrong");
             var error = Assert.Throws<Exception>(() => VisionlineRequestManager.GetDoors(wrong, ""));

@@ -34,6 +34,7 @@ namespace VisionlineTests
             Assert.True(Util.IsIntegUserGuest(hardwareGuest));
             Assert.True(Util.IsIntegUserGuest(flaggedGuest));
             Assert.False(Util.IsIntegUserGuest(textFlag));
+            Assert.False(Util.IsIntegUserGuest(new User()));
         }
 
         [Fact]

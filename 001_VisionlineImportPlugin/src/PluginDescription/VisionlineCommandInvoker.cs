@@ -121,11 +121,14 @@ namespace VisionlineImportPlugin.PluginDescription {
 			VisionlineServerData vlServerData = IntegrationSerializeHelper.DeserializeItem< VisionlineServerData >( deviceInfo.Attributes );
 			VisionlineWebService vlConnection = new VisionlineWebService( vlServerData.ConnectionDetails.Address, vlServerData.ConnectionDetails.Port, vlServerData.ConnectionDetails.Username, vlServerData.ConnectionDetails.Password, logger );
 			logger.LogInfo( deviceInfo );
-			action( vlConnection );
-			logger.LogComplete( deviceInfo );
-			// This short-lived connection is disposed only after the action returns.
-			// LogProcessingFinished is written only on this path.
-			vlConnection.Dispose();
+			try {
+				action( vlConnection );
+				logger.LogComplete( deviceInfo );
+			} finally {
+				// This short-lived connection is disposed once the action returns or throws.
+				// LogProcessingFinished is written only on this path.
+				vlConnection.Dispose();
+			}
 			logger.LogProcessingFinished( deviceInfo );
 		}
 	}

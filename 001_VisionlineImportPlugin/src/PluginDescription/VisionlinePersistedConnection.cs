@@ -25,7 +25,7 @@ namespace VisionlineImportPlugin.PluginDescription
 
         /// <summary>
         /// A connection moves between the active and paused sets by removing it from one before
-        /// adding it to the other. The paused set is only changed under ms_Lock.
+        /// adding it to the other. Both sets are only changed under ms_Lock.
         /// </summary>
         public static Dictionary<Guid, VisionlineConnectionDetails> s_activePersistedConnections = new Dictionary<Guid, VisionlineConnectionDetails>();
 		private static Dictionary<Guid, VisionlineConnectionDetails> s_pausedPersistedConnections = new Dictionary<Guid, VisionlineConnectionDetails>();
@@ -80,7 +80,10 @@ namespace VisionlineImportPlugin.PluginDescription
             savedServerClient.IntegritiApi = integritiAPI;
 
             // Save the client into the list of active clients
-            s_activePersistedConnections[savedServerClient.DeviceId] = savedServerClient;
+            lock (ms_Lock)
+            {
+                s_activePersistedConnections[savedServerClient.DeviceId] = savedServerClient;
+            }
         }
         private static VisionlineConnectionDetails CreateConnectionDetails(DeviceInfo serverInfo)
         {
@@ -150,6 +153,7 @@ namespace VisionlineImportPlugin.PluginDescription
         public static void StopPersistedConnection(Guid deviceId)
         {
             VisionlineConnectionDetails pausedClient;
+            VisionlineConnectionDetails serverClient;
             // If the client is currently paused, then stop the pausedCheckOrResoring  from waking the thread
             lock (ms_Lock)
             {
@@ -158,21 +162,22 @@ namespace VisionlineImportPlugin.PluginDescription
                 {
                     s_pausedPersistedConnections.Remove(deviceId);
                 }
+
+                if (s_activePersistedConnections.TryGetValue(deviceId, out serverClient))
+                {
+                    bool result = s_activePersistedConnections.Remove(deviceId);
+                }
             }
 
-            VisionlineConnectionDetails serverClient;
-            if (s_activePersistedConnections.TryGetValue(deviceId, out serverClient))
-            {
-                EndPersistedConnection(serverClient);
-                bool result = s_activePersistedConnections.Remove(deviceId);
-            }
-
-            // The device is reported disconnected whether it was active or paused. A device in
-            // neither set reports nothing.
+            // The device is ended and reported disconnected whether it was active or paused. A
+            // device in neither set reports nothing.
             VisionlineConnectionDetails clientInfo = serverClient ?? pausedClient;
 
             if (clientInfo != null)
+            {
+                EndPersistedConnection(clientInfo);
                 clientInfo.IntegritiApi.SetDeviceDisconnected(clientInfo.Device);
+            }
         }
 
         /// <summary>
@@ -246,14 +251,14 @@ namespace VisionlineImportPlugin.PluginDescription
                 serverClient.IntegritiApi.SetDeviceOffline(serverClient.Device);
             }
 
-            // Only active connections move to the paused set. A client that is already paused is
-            // just disconnected and left where it is, so a device is never in both sets.
-            if (!s_activePersistedConnections.ContainsKey(serverClient.DeviceId)) return;
-
-            // Move the connection from the active connections to the paused ones
-            bool result = s_activePersistedConnections.Remove(serverClient.DeviceId);
             lock (ms_Lock)
             {
+                // Only active connections move to the paused set. A client that is already paused, or
+                // stopped, is just disconnected and left where it is, so a device is never in both sets.
+                if (!s_activePersistedConnections.ContainsKey(serverClient.DeviceId)) return;
+
+                // Move the connection from the active connections to the paused ones
+                bool result = s_activePersistedConnections.Remove(serverClient.DeviceId);
                 s_pausedPersistedConnections[serverClient.DeviceId] = serverClient;
             }
 
