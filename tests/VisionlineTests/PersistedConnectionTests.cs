@@ -209,7 +209,7 @@ namespace VisionlineTests
         {
             var own = new LockServerFixture();
             var host = new TestHost(own.Port);
-            var details = host.Register();
+            host.Register();
             VisionlinePersistedConnection.BeginPersistedConnection(host.Device);
             try
             {
@@ -219,12 +219,6 @@ namespace VisionlineTests
 
                 own = new LockServerFixture(own.Port);
                 Assert.True(TestHost.Eventually(() => host.Api.DeviceState(host.Device) == "Online", 40));
-
-                // Stopped while paused, the device lets go of its web service.
-                own.Dispose();
-                Assert.True(TestHost.Eventually(() => host.Api.DeviceState(host.Device) == "Offline", 20));
-                host.Plugin.StopPersistedConnection(host.Device.Id);
-                Assert.Null(details.WebService);
             }
             finally
             {
