@@ -37,7 +37,7 @@ namespace VisionlineCommon
         private static TResponseObject GetRequestResponseObject<TResponseObject>(VisionlineWebService webService, string httpMethod, string apiEndpointAppendix,
             NameValueCollection queryCollection, string serialisedBody, int timeout) where TResponseObject : class
         {
-            string responseString = webService.DoGetRequest(httpMethod, apiEndpointAppendix, queryCollection, serialisedBody, timeout);
+            string responseString = webService.SendRequest(httpMethod, apiEndpointAppendix, queryCollection, serialisedBody, timeout);
 
             // An empty or whitespace-only response is not handed to the deserializer and yields
             // null, so callers see "no content" and "JSON null" the same way.
@@ -213,7 +213,7 @@ namespace VisionlineCommon
         {
             // The card id is formatted with ToString before encoding, so a null Id throws here
             // before any request is sent. The response body is ignored.
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/card/" + HttpUtility.UrlEncode(card.id.ToString()),
                 new NameValueCollection(), // no parameters
                 JsonConvert.SerializeObject(card, jsonSettings),
@@ -308,7 +308,7 @@ namespace VisionlineCommon
         /// </summary>
         public static void DeleteCallback(VisionlineWebService webService, string callbackId)
         {
-            var _ = webService.DoGetRequest(RequestMethod.DELETE,
+            webService.SendRequest(RequestMethod.DELETE,
                 "system/callback/" + callbackId,
                 new NameValueCollection(), // no parameters
                 "", // no body
@@ -327,7 +327,7 @@ namespace VisionlineCommon
                 { Constants.timeoutParam, timeout.ToString() },
             };
 
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
                 queryString,
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorOpen), jsonSettings),
@@ -344,7 +344,7 @@ namespace VisionlineCommon
                 { Constants.timeoutParam, timeout.ToString() },
             };
 
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
                 queryString,
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorEmergencyOpen, enabled), jsonSettings),
@@ -360,7 +360,7 @@ namespace VisionlineCommon
 
             queryString.Add(Constants.timeoutParam, timeout.ToString());
 
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
                 queryString,
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorCheckOut), jsonSettings),
@@ -379,7 +379,7 @@ namespace VisionlineCommon
             // A null openTime is passed through to the command factory as it is.
             DoorStandOpenCommand command = ApiCommandFactory.CreateCommand(VisionlineApiCommands.DoorStandOpen, openTime);
 
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/door/" + HttpUtility.UrlEncode(doorId),
                 queryString,
                 JsonConvert.SerializeObject(command, jsonSettings),
@@ -399,7 +399,7 @@ namespace VisionlineCommon
                 { Constants.encoderIdParam, encoderId },
             };
 
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/card",
                 queryString,
                 JsonConvert.SerializeObject(card, jsonSettings),
@@ -413,7 +413,7 @@ namespace VisionlineCommon
         {
             // Cancelling is a POST of a command object to the member's own path, which keeps the
             // member on the server, unlike a DELETE.
-            var _ = webService.DoGetRequest(RequestMethod.POST,
+            webService.SendRequest(RequestMethod.POST,
                 "system/member/" + HttpUtility.UrlEncode(userId),
                 new NameValueCollection(),
                 JsonConvert.SerializeObject(ApiCommandFactory.CreateCommand(VisionlineApiCommands.MemberCancel), jsonSettings),

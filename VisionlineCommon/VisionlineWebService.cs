@@ -43,7 +43,7 @@ namespace VisionlineCommon
 
         #region Public Methods
 
-        public string DoGetRequest(string method, string path, NameValueCollection parameters, string body, int timeout)
+        public string SendRequest(string method, string path, NameValueCollection parameters, string body, int timeout)
         {
             int tryCount = 3;
 
