@@ -73,7 +73,7 @@ namespace VisionlineCommon
             // outlast the client.
             var queryString = new NameValueCollection
             {
-                { "timeout", timeoutSeconds.ToString() },
+                { Constants.timeoutParam, timeoutSeconds.ToString() },
                 { Constants.lastUpdatedParam, updatedSince.ToVisionlineString() },
             };
 

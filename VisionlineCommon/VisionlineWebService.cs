@@ -85,7 +85,7 @@ namespace VisionlineCommon
             {
                 if (!string.IsNullOrWhiteSpace(sessionDetails.accessKey))
                 {
-                    var result = this.makeRequest("DELETE", "/session/" + sessionDetails.id, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
+                    this.makeRequest("DELETE", "/session/" + sessionDetails.id, new NameValueCollection(), "", (int)TimeSpan.FromMinutes(2).TotalMilliseconds);
                 }
                 clockOffset = DateTime.UtcNow;
             }

@@ -238,8 +238,8 @@ namespace VisionlineImportPlugin
 
 					// Each card overwrites the dates, so the owner ends up with the dates of the
 					// last card processed.
-					intUser.DateStart = new DateTimeOffset?(Util.ConvertStringToDateTime(cardObj.startTime));
-					intUser.DateEnd = new DateTimeOffset?(Util.ConvertStringToDateTime(cardObj.expireTime));
+					intUser.DateStart = Util.ConvertStringToDateTime(cardObj.startTime);
+					intUser.DateEnd = Util.ConvertStringToDateTime(cardObj.expireTime);
 					intUser.Site = details.DatabaseManager.VisionlineSite;
 
 					VisionlineUser visUser;
@@ -358,7 +358,7 @@ namespace VisionlineImportPlugin
 			{
 				// Cards and permissions are kept only if this Visionline card still carries them.
 				integUser.Cards.RemoveAll(existing => !cards.Any(card => card.CardData.SequenceEqual(existing.CardData)));
-				var removed = integUser.UserPermissions.RemoveAll(existing => !permissions.Any(permission => permission.Entity.Id == existing.Entity.Id));
+				integUser.UserPermissions.RemoveAll(existing => !permissions.Any(permission => permission.Entity.Id == existing.Entity.Id));
 			}
 		}
 

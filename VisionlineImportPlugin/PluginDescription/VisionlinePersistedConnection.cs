@@ -75,7 +75,6 @@ namespace VisionlineImportPlugin.PluginDescription
         {
             PluginHelper.CheckLicense(19, false);
 
-            var serverData = IntegrationSerializeHelper.DeserializeItem<VisionlineServerData>(device.Attributes);
             var savedServerClient = CreateConnectionDetails(device);
             savedServerClient.IntegritiApi = integritiAPI;
 
@@ -165,7 +164,7 @@ namespace VisionlineImportPlugin.PluginDescription
 
                 if (s_activePersistedConnections.TryGetValue(deviceId, out serverClient))
                 {
-                    bool result = s_activePersistedConnections.Remove(deviceId);
+                    s_activePersistedConnections.Remove(deviceId);
                 }
             }
 
@@ -258,7 +257,7 @@ namespace VisionlineImportPlugin.PluginDescription
                 if (!s_activePersistedConnections.ContainsKey(serverClient.DeviceId)) return;
 
                 // Move the connection from the active connections to the paused ones
-                bool result = s_activePersistedConnections.Remove(serverClient.DeviceId);
+                s_activePersistedConnections.Remove(serverClient.DeviceId);
                 s_pausedPersistedConnections[serverClient.DeviceId] = serverClient;
             }
 
@@ -537,7 +536,7 @@ namespace VisionlineImportPlugin.PluginDescription
             }
 
             // Cards that could not be found in visionline, or are no longer plainly assigned, are removed from their user
-            if (string.IsNullOrWhiteSpace(card?.cardHolder) || cardChange.status != (CardStatusEnum)1 || card.cancelled)
+            if (string.IsNullOrWhiteSpace(card?.cardHolder) || cardChange.status != CardStatusEnum.Valid || card.cancelled)
             {
                 ProcessCard(details, card, cardChange.serialNumber);
                 return;
@@ -648,10 +647,10 @@ namespace VisionlineImportPlugin.PluginDescription
         {
             // Configured alarm types come before the built-in ones, so a configured type wins when
             // both share the same id. Unknown types get a fallback named after the event code.
-            VisionlineAlarmType foundAlarm = details.AlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().FirstOrDefault(a => a.id == (int)eventData.eventCode);  // Check for an alarm with the specified activate and device events
+            VisionlineAlarmType foundAlarm = details.AlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().FirstOrDefault(a => a.id == eventData.eventCode);  // Check for an alarm with the specified activate and device events
             if (foundAlarm == null)
             {
-                foundAlarm = new VisionlineAlarmType((int)eventData.eventCode, eventData.eventCode.ToString());
+                foundAlarm = new VisionlineAlarmType(eventData.eventCode, eventData.eventCode.ToString());
             }
 
             // This uses the event's own UTC time, while EMI events below are stamped with the time
