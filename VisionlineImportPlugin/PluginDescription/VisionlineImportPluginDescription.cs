@@ -368,17 +368,16 @@ namespace VisionlineImportPlugin.PluginDescription
 
             List<PluginCommand> commands = new List<PluginCommand>();
 
-            // These ids are what GetCommand and InvokeCommand receive back, so renumbering here
-            // needs matching changes in the switch in GetCommand.
-            commands.Add(new PluginCommand() { CommandId = 1, CommandName = nameof(VisionlineCommand.TemporaryAccessDoor) });
+            // These ids are what GetCommand and InvokeCommand receive back.
+            commands.Add(new PluginCommand() { CommandId = (long)VisionlineCommand.TemporaryAccessDoor, CommandName = nameof(VisionlineCommand.TemporaryAccessDoor) });
 
-            commands.Add(new PluginCommand() { CommandId = 2, CommandName = nameof(VisionlineCommand.EmergencyOpen) });
+            commands.Add(new PluginCommand() { CommandId = (long)VisionlineCommand.EmergencyOpen, CommandName = nameof(VisionlineCommand.EmergencyOpen) });
 
-            commands.Add(new PluginCommand() { CommandId = 3, CommandName = nameof(VisionlineCommand.LockDoor) });
+            commands.Add(new PluginCommand() { CommandId = (long)VisionlineCommand.LockDoor, CommandName = nameof(VisionlineCommand.LockDoor) });
 
-            commands.Add(new PluginCommand() { CommandId = 4, CommandName = nameof(VisionlineCommand.OpenStand) });
+            commands.Add(new PluginCommand() { CommandId = (long)VisionlineCommand.OpenStand, CommandName = nameof(VisionlineCommand.OpenStand) });
 
-            commands.Add(new PluginCommand() { CommandId = 5, CommandName = nameof(VisionlineCommand.Log) });
+            commands.Add(new PluginCommand() { CommandId = (long)VisionlineCommand.Log, CommandName = nameof(VisionlineCommand.Log) });
 
             return commands;
         }
@@ -403,19 +402,19 @@ namespace VisionlineImportPlugin.PluginDescription
             var commandData = IntegrationSerializeHelper.DeserializeItem<BaseCommand>(serializedCommandData);
             switch (commandId)
             {
-                case 1:
+                case (long)VisionlineCommand.TemporaryAccessDoor:
                     return commandData as VisionlineDoorCommandData ?? VisionlineDoorCommandData.GetDefault();
 
-                case 2:
+                case (long)VisionlineCommand.EmergencyOpen:
                     return commandData as VisionlineEmergencyOpenCommandData ?? VisionlineEmergencyOpenCommandData.GetDefault();
 
-                case 3:
+                case (long)VisionlineCommand.LockDoor:
                     return commandData as VisionlineDoorCommandData ?? VisionlineDoorCommandData.GetDefault();
 
-                case 4:
+                case (long)VisionlineCommand.OpenStand:
                     return commandData as VisionlineStandOpenCommandData ?? VisionlineStandOpenCommandData.GetDefault();
 
-                case 5:
+                case (long)VisionlineCommand.Log:
                     return commandData as VisionlineUserCommandData ?? VisionlineUserCommandData.GetDefault();
 
                 // Unknown command ids yield null.
