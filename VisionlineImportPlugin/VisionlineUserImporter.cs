@@ -26,10 +26,10 @@ namespace VisionlineImportPlugin
 		public static void InitialImportUsers(VisionlineConnectionDetails details)
 		{
 			var log = details.IntegritiApi;
-			var integritiUsers = details.Device;
-			var userCounts = details.ServerData;
+			var device = details.Device;
+			var settings = details.ServerData;
 
-			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Creating cache of Integriti Users");
+			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Creating cache of Integriti Users");
 
 			LoadVisionlineDoors(details);
 
@@ -38,10 +38,10 @@ namespace VisionlineImportPlugin
 
 			// The update pass runs before the create pass. Both work from the same cache, and
 			// their results are saved together below.
-			if (userCounts.UpdateUsers) usersToEdit.AddRange(UpdateUsersAndGuests(details, integritiUsersByVisId));
-			if (userCounts.CreateUsers) usersToEdit.AddRange(AddUsersToIntegriti(details, integritiUsersByVisId));
+			if (settings.UpdateUsers) usersToEdit.AddRange(UpdateUsersAndGuests(details, integritiUsersByVisId));
+			if (settings.CreateUsers) usersToEdit.AddRange(AddUsersToIntegriti(details, integritiUsersByVisId));
 
-			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Performing Edits...");
+			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Performing Edits...");
 			int editsMade = 0;
 			// Each edit has its own try, so one failed save does not stop the rest. Only
 			// successful saves are counted.
@@ -49,7 +49,7 @@ namespace VisionlineImportPlugin
 			{
 				try
 				{
-					details.DatabaseManager.EditEntity(user, userCounts.EditReason);
+					details.DatabaseManager.EditEntity(user, settings.EditReason);
 					editsMade += 1;
 				}
 				catch (Exception ex)
@@ -89,12 +89,12 @@ namespace VisionlineImportPlugin
 				if (door.roomIntervalStart != 0 || door.roomIntervalStop != 0)
 				{
 					//note there could be a common door that serves a range of guest rooms
-					for (int llI = door.roomIntervalStart; llI <= door.roomIntervalStop; llI++)
+					for (int room = door.roomIntervalStart; room <= door.roomIntervalStop; room++)
 					{
-						if (!details.GuestDoorToCommonDoors.ContainsKey(llI))
-							details.GuestDoorToCommonDoors[llI] = new List<VisionlineDoor>();
+						if (!details.GuestDoorToCommonDoors.ContainsKey(room))
+							details.GuestDoorToCommonDoors[room] = new List<VisionlineDoor>();
 
-						details.GuestDoorToCommonDoors[llI].Add(door);
+						details.GuestDoorToCommonDoors[room].Add(door);
 					}
 				}
 			}
@@ -105,11 +105,11 @@ namespace VisionlineImportPlugin
 		private static List<User> AddUsersToIntegriti(VisionlineConnectionDetails details, Dictionary<string, User> integritiUsersByVisId)
 		{
 			var log = details.IntegritiApi;
-			var integritiUsers = details.Device;
-			var userCounts = details.ServerData;
+			var device = details.Device;
+			var settings = details.ServerData;
 
 			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for creating Integriti Users '" + details.Device.Name + "'");
-			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Loading Cards and Users");
+			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Loading Cards and Users");
 
 			List<VisionlineCard> visionlineCards = new List<VisionlineCard>();
 
@@ -126,12 +126,12 @@ namespace VisionlineImportPlugin
 
 					// A non-guest with no cards loses its group, permissions and cards. It is
 					// saved at once and left out of the returned list.
-					if (userCounts.RemoveUsersWithoutCards && (cards == null || cards.Count == 0))
+					if (settings.RemoveUsersWithoutCards && (cards == null || cards.Count == 0))
 					{
 						entry.Value.PermissionGroup = null;
 						entry.Value.UserPermissions.Clear();
 						entry.Value.Cards.Clear();
-						details.DatabaseManager.EditEntity(entry.Value, userCounts.EditReason);
+						details.DatabaseManager.EditEntity(entry.Value, settings.EditReason);
 						continue;
 					}
 
@@ -372,27 +372,27 @@ namespace VisionlineImportPlugin
 
 			foreach (var operation in visCard.doorOperations)
 			{
-				foreach (var doorIds in operation.doors)
+				foreach (var doorId in operation.doors)
 				{
-					var permission = GetUserPermission(details.DatabaseManager, doorIds);
+					var permission = GetUserPermission(details.DatabaseManager, doorId);
 					if (permission != null)
 						permissions.Add(permission);
 
-					int doorId;
+					int room;
 					// A numeric id in a guest operation is also treated as a guest room and
 					// expanded to every common door serving that room. It is first tried as a plain door
 					// or group id too.
-					if (operation.IsGuestOperation && int.TryParse(doorIds, out doorId))
+					if (operation.IsGuestOperation && int.TryParse(doorId, out room))
 					{
-						List<VisionlineDoor> doorsFromLli;
-						if(details.GuestDoorToCommonDoors.TryGetValue(doorId, out doorsFromLli))
+						List<VisionlineDoor> commonDoors;
+						if(details.GuestDoorToCommonDoors.TryGetValue(room, out commonDoors))
 						{
-							foreach(var doorFromLli in doorsFromLli)
+							foreach(var commonDoor in commonDoors)
 							{
-								var permission2 = GetUserPermission(details.DatabaseManager, doorFromLli.id);
+								var commonDoorPermission = GetUserPermission(details.DatabaseManager, commonDoor.id);
 
-								if (permission2 != null)
-									permissions.Add(permission2);
+								if (commonDoorPermission != null)
+									permissions.Add(commonDoorPermission);
 							}
 						}
 
@@ -426,10 +426,10 @@ namespace VisionlineImportPlugin
 		private static List<User> UpdateUsersAndGuests(VisionlineConnectionDetails details, Dictionary<string, User> integritiUsersByVisId)
 		{
 			var log = details.IntegritiApi;
-			var integritiUsers = details.Device;
+			var device = details.Device;
 
 			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for updating User/Guest Details for '" + details.Device.Name + "'");
-			log.SetIntegritiInterfaceStatusInfo(integritiUsers, DeviceState.Online, "Loading Cards from Visionline Sql DB");
+			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Loading Cards from Visionline Sql DB");
 
 			var cards = new List<VisionlineCard>();
 			bool allDoorsRead;

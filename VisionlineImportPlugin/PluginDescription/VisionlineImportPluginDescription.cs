@@ -256,9 +256,9 @@ namespace VisionlineImportPlugin.PluginDescription
                 // Same merged list as the default editor, sorted by display text and keyed by Id,
                 // so checked values line up with the dictionary keys built in
                 // RetrieveAttributesForDefaultEditor.
-                foreach (var Type in serverData.DeviceAlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().OrderBy(_ => _.name))
+                foreach (var alarmType in serverData.DeviceAlarmTypes.Concat(VisionlineAlarmType.DefaultAlarmTypes).Distinct().OrderBy(_ => _.name))
                 {
-                    items.Items.Add(Type.id, Type.name);
+                    items.Items.Add(alarmType.id, alarmType.name);
                 }
 
                 return items;

@@ -612,13 +612,13 @@ namespace VisionlineImportPlugin.PluginDescription
             VisionlineCommon.VisionlineCard visionlineCard = VisionlineRequestManager.GetCard(details.WebService, cardId);
 
             var cardIdToUser = new Dictionary<string, User>();
-            string guid = DatabaseManager.GetUserCacheId(visionlineCard.cardHolder, visionlineCard.id);
-            var cardUser = details.DatabaseManager.GetEntityWithVisionlineId<User>(guid);
+            string userCacheId = DatabaseManager.GetUserCacheId(visionlineCard.cardHolder, visionlineCard.id);
+            var cardUser = details.DatabaseManager.GetEntityWithVisionlineId<User>(userCacheId);
             if (cardUser != null)
             {
                 // The existing user, if any, is passed in keyed by the same combined id that
                 // UpdateUsersFromCards receives the card with.
-                cardIdToUser.Add(guid, cardUser);
+                cardIdToUser.Add(userCacheId, cardUser);
             }
             List<User> users = VisionlineUserImporter.UpdateUsersFromCards(details, new List<VisionlineCard> { visionlineCard }, cardIdToUser, false);
             foreach (var user in users)
