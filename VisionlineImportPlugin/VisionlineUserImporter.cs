@@ -59,7 +59,7 @@ namespace VisionlineImportPlugin
 			}
 
 			if (editsMade > 0)
-				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Imported from Visionline to Integriti '{1}'", editsMade, details.Device.Name), details.Device, null, Transitions.UsersImported, Levels.Information, DateTimeOffset.Now);
+				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Imported from Visionline to Integriti '{1}'", editsMade, device.Name), device, null, Transitions.UsersImported, Levels.Information, DateTimeOffset.Now);
 		}
 
 
@@ -108,7 +108,7 @@ namespace VisionlineImportPlugin
 			var device = details.Device;
 			var settings = details.ServerData;
 
-			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for creating Integriti Users '" + details.Device.Name + "'");
+			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for creating Integriti Users '" + device.Name + "'");
 			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Loading Cards and Users");
 
 			List<VisionlineCard> visionlineCards = new List<VisionlineCard>();
@@ -428,7 +428,7 @@ namespace VisionlineImportPlugin
 			var log = details.IntegritiApi;
 			var device = details.Device;
 
-			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for updating User/Guest Details for '" + details.Device.Name + "'");
+			log.WriteLogMessage(LogLevel.Debug, "Obtaining Visionline Card List for updating User/Guest Details for '" + device.Name + "'");
 			log.SetIntegritiInterfaceStatusInfo(device, DeviceState.Online, "Loading Cards from Visionline Sql DB");
 
 			var cards = new List<VisionlineCard>();
@@ -444,7 +444,7 @@ namespace VisionlineImportPlugin
 					cards.Add(card);
 			}
 
-			log.WriteLogMessage(LogLevel.Debug, string.Format("Updating User/Guest Details for {0} cards '{1}'", cards.Count, details.Device.Name));
+			log.WriteLogMessage(LogLevel.Debug, string.Format("Updating User/Guest Details for {0} cards '{1}'", cards.Count, device.Name));
 			
 			// Deletions below are made straight away, before the returned edits are saved by the
 			// caller. None are made when a door's cards could not be read, as its guests would look gone.
@@ -462,7 +462,7 @@ namespace VisionlineImportPlugin
 			}
 
 			if (deletions > 0)
-				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Removed from Integriti", deletions), details.Device, null, Transitions.UsersRemoved, Levels.Information, DateTimeOffset.Now);
+				log.WriteLogMessage(LogLevel.Information, string.Format("{0} User/Guests Removed from Integriti", deletions), device, null, Transitions.UsersRemoved, Levels.Information, DateTimeOffset.Now);
 
 			return usersToEdit;
 		}
